@@ -1,5 +1,5 @@
 using UnityEngine;
-using PrototypeBattle;
+using static HotUpdate.Gameplay.PrototypeBattle;
 
 namespace HotUpdate.Gameplay
 {
@@ -106,14 +106,14 @@ namespace HotUpdate.Gameplay
         public void Play(CombatCue cue, bool sound = true)
         {
             if (_paused || _effects == null) return;
-            // A Hit uses its Type clamped to 0..4 and plays at the attacker. Any other cue plays 5
-            // if Type is below 2, or 6 otherwise. A Hit also adds an impact at the target, facing
+            // An EnemyAttack uses its Type clamped to 0..4 and plays at the attacker. Any other cue plays 5
+            // if Type is below 2, or 6 otherwise. An EnemyAttack also adds an impact at the target, facing
             // back toward the attacker: 7 if shielded, otherwise 5. So at least 8 pools are
             // required.
-            int kind = cue.Kind == CueKind.Hit ? Mathf.Clamp(cue.Type, 0, 4)
+            int kind = cue.Kind == CueKind.EnemyAttack ? Mathf.Clamp(cue.Type, 0, 4)
                      : cue.Type >= 2 ? 6 : 5;
-            Burst(kind, cue.Kind == CueKind.Hit ? cue.AttackPosition : cue.Position, cue.Direction, sound);
-            if (cue.Kind == CueKind.Hit) Burst(cue.Shield ? 7 : 5, cue.Position, -cue.Direction, sound);
+            Burst(kind, cue.Kind == CueKind.EnemyAttack ? cue.AttackPosition : cue.Position, cue.Direction, sound);
+            if (cue.Kind == CueKind.EnemyAttack) Burst(cue.Shield ? 7 : 5, cue.Position, -cue.Direction, sound);
         }
 
         private void Burst(int index, Vector3 position, Vector3 direction, bool sound)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HotUpdate.Art;
 using HotUpdate.Net;
 using HotUpdate.UI;
 using UnityEngine;

@@ -4,14 +4,6 @@ using AOT.Boot;
 
 namespace HotUpdate.Net
 {
-    public enum WsState
-    {
-        Disconnected = 0,
-        Connecting,
-        Connected,
-        Reconnecting
-    }
-
     /// <summary>通过浏览器 WebSocket 桥接的客户端，断线后按指数退避自动重连。</summary>
     public sealed class WsClient : IDisposable
     {

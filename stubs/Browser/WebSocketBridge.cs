@@ -1,0 +1,1 @@
+// Stand-in for the page's WebSocket (the WebGL build's browser socket). Written later.
