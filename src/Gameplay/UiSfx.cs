@@ -19,6 +19,9 @@ namespace HotUpdate.Gameplay
 		Deny = 7,
 		Toggle = 8,
 		Notify = 9,
+		Navigate = 10,
+		Reward = 11,
+		Victory = 12,
 	}
 
 	/// <summary>

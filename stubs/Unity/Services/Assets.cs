@@ -1,0 +1,92 @@
+// Stand-in for the Unity engine: Sprite, TextAsset, QualitySettings, U2D.SpriteAtlas and U2D.SpriteAtlasManager.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>A named image (a blank placeholder here).</summary>
+    public class Sprite : Object
+    {
+    }
+
+    /// <summary>A text file asset.</summary>
+    public class TextAsset : Object
+    {
+        [SerializeField] private string _text = "";
+
+        public TextAsset() { }
+
+        public TextAsset(string text) { _text = text ?? ""; }
+
+        public string text => _text;
+    }
+
+    /// <summary>The quality levels (the engine's six default ones) and the current level.</summary>
+    public static class QualitySettings
+    {
+        private const int DefaultLevel = 3;
+        private static readonly string[] _names = { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
+        private static int _level = DefaultLevel;
+
+        static QualitySettings()
+        {
+            EngineLoop.Resetting += () => _level = DefaultLevel;
+        }
+
+        public static string[] names => (string[])_names.Clone();
+
+        public static int GetQualityLevel() => _level;
+
+        /// <summary>Sets the level; an index out of range is ignored.</summary>
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true)
+        {
+            if (index >= 0 && index < _names.Length) _level = index;
+        }
+    }
+}
+
+namespace UnityEngine.U2D
+{
+    /// <summary>A set of sprites by name; GetSprite returns a new copy each call, as in the engine.</summary>
+    public class SpriteAtlas : Object
+    {
+        [SerializeField] private Sprite[] _sprites = new Sprite[0];
+
+        private SpriteAtlas() { }
+
+        /// <summary>Stand-in only: an atlas holding the given sprites (the asset loader makes it from a .spriteatlas file).</summary>
+        public SpriteAtlas(string name, Sprite[] sprites)
+        {
+            this.name = name;
+            _sprites = sprites ?? new Sprite[0];
+        }
+
+        public int spriteCount => _sprites.Length;
+
+        public Sprite GetSprite(string name)
+        {
+            var found = Array.Find(_sprites, s => s != null && s.name == name);
+            return found == null ? null : Instantiate(found);
+        }
+    }
+
+    /// <summary>The engine's late-binding atlas requests.</summary>
+    public static class SpriteAtlasManager
+    {
+        static SpriteAtlasManager()
+        {
+            EngineLoop.Resetting += () => atlasRequested = null;
+        }
+
+        /// <summary>Raised when a sprite needs an atlas that is not loaded: (atlas name, callback taking the atlas).</summary>
+        public static event Action<string, Action<SpriteAtlas>> atlasRequested;
+
+        /// <summary>Stand-in only: the engine asking for an atlas by name; false when nobody listens.</summary>
+        public static bool RequestAtlas(string atlasName, Action<SpriteAtlas> callback)
+        {
+            var handlers = atlasRequested;
+            if (handlers == null) return false;
+            handlers(atlasName, callback);
+            return true;
+        }
+    }
+}
