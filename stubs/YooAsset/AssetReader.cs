@@ -13,7 +13,9 @@
 //                 member's type (structs and [Serializable] classes member by member, arrays and lists item by item).
 //                 Special values: {"$ref": "Path/In/Asset"} ("" = root: the GameObject, its Transform or its component
 //                 of the member's type), {"$asset": "Assets/..."} (another asset), {"$blank": "Name"} (a new named object
-//                 of the member's type: art placeholder), {"$mesh": {"vertices": [...], "triangles": [...]}}.
+//                 of the member's type: art placeholder), {"$mesh": {"vertices": [...], "triangles": [...]}},
+//                 {"$sprite": "AtlasName/SpriteName"} (a sprite of an atlas bound late: an Image showing it gets no sprite
+//                 until SpriteAtlasManager.atlasRequested's callback delivers that atlas).
 //   .mat          { "name", "shader": "Shader/Name", "colors": { "_Key": {"r","g","b","a"} }, "floats": { "_X": 1 } }
 //   .spriteatlas  { "name", "sprites": ["a", "b"] }  (blank placeholder sprites)
 using System;
@@ -129,6 +131,12 @@ namespace YooAsset
                     var blank = (Object)Activator.CreateInstance(type, true);
                     blank.name = (string)o["$blank"];
                     return blank;
+                }
+                if (o["$sprite"] != null)
+                {
+                    var parts = ((string)o["$sprite"]).Split('/');
+                    if (parts.Length != 2 || parts[0].Length == 0 || parts[1].Length == 0) throw new InvalidDataException("$sprite is not Atlas/Sprite: " + o["$sprite"]);
+                    return Sprite.LateBound(parts[0], parts[1]);
                 }
                 if (o["$mesh"] != null)
                     return new Mesh

@@ -1,11 +1,16 @@
 // Stand-in for the Unity engine: Sprite, TextAsset, QualitySettings, U2D.SpriteAtlas and U2D.SpriteAtlasManager.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
     /// <summary>A named image (a blank placeholder here).</summary>
     public class Sprite : Object
     {
+        [NonSerialized] internal string _lateAtlas;
+
+        /// <summary>Stand-in only: a sprite packed in an atlas that is not bound yet (asset value {"$sprite": "Atlas/Sprite"}).</summary>
+        public static Sprite LateBound(string atlasName, string spriteName) => new Sprite { name = spriteName, _lateAtlas = atlasName };
     }
 
     /// <summary>A text file asset.</summary>
@@ -72,9 +77,11 @@ namespace UnityEngine.U2D
     /// <summary>The engine's late-binding atlas requests.</summary>
     public static class SpriteAtlasManager
     {
+        private static readonly Dictionary<string, SpriteAtlas> _bound = new Dictionary<string, SpriteAtlas>(StringComparer.Ordinal);
+
         static SpriteAtlasManager()
         {
-            EngineLoop.Resetting += () => atlasRequested = null;
+            EngineLoop.Resetting += () => { atlasRequested = null; _bound.Clear(); };
         }
 
         /// <summary>Raised when a sprite needs an atlas that is not loaded: (atlas name, callback taking the atlas).</summary>
@@ -87,6 +94,20 @@ namespace UnityEngine.U2D
             if (handlers == null) return false;
             handlers(atlasName, callback);
             return true;
+        }
+
+        /// <summary>Gives a late-bound sprite's copy from its atlas: at once when bound, else when a listener delivers the atlas.</summary>
+        internal static void Bind(Sprite late, Action<Sprite> assign)
+        {
+            if (_bound.TryGetValue(late._lateAtlas, out var atlas) && atlas != null)
+                assign(atlas.GetSprite(late.name));
+            else if (!RequestAtlas(late._lateAtlas, delivered =>
+                {
+                    if (delivered == null) return;
+                    _bound[late._lateAtlas] = delivered;
+                    assign(delivered.GetSprite(late.name));
+                }))
+                Debug.LogWarning("SpriteAtlasManager.atlasRequested wasn't listened to while " + late.name + " requested " + late._lateAtlas + ".");
         }
     }
 }

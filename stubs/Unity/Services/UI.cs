@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: UnityEngine.UI (Graphic, Image, RawImage, Selectable, Button, ScrollRect).
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
+using UnityEngine.U2D;
 
 namespace UnityEngine.UI
 {
@@ -26,6 +27,15 @@ namespace UnityEngine.UI
         [SerializeField] private Sprite _sprite;
 
         public Sprite sprite { get => _sprite; set => _sprite = value; }
+
+        /// <summary>A sprite of an atlas that is not bound shows nothing until SpriteAtlasManager delivers the atlas.</summary>
+        private void Awake()
+        {
+            var late = _sprite;
+            if (late == null || late._lateAtlas == null) return;
+            _sprite = null;
+            SpriteAtlasManager.Bind(late, bound => { if (this != null && _sprite == null) _sprite = bound; });
+        }
     }
 
     /// <summary>Shows a texture.</summary>
