@@ -26,12 +26,12 @@ namespace Host
         }
 
         /// <summary>A context from the settings; endpoints stay null unless set, so the scripts use their own defaults.</summary>
-        public static BootContext Settings(string[] args = null)
+        public static BootContext Settings(string[] args)
         {
             var values = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (var name in new[] { HttpBase, WsUrl, AppVersion, ResVersion, CdnRoot, Theme, Notice })
                 values[name] = Environment.GetEnvironmentVariable(name);
-            foreach (var arg in args ?? Array.Empty<string>())
+            foreach (var arg in args)
             {
                 var eq = arg.IndexOf('=');
                 if (eq > 0 && values.ContainsKey(arg.Substring(0, eq))) values[arg.Substring(0, eq)] = arg.Substring(eq + 1);
@@ -50,13 +50,11 @@ namespace Host
             };
         }
 
-        /// <summary>Opens package Art when the context has no package, then calls Entry.Start; returns the context.</summary>
-        public static BootContext Start(BootContext ctx = null, string assetsFolder = null)
+        /// <summary>Opens package Art when the context has no package, then calls Entry.Start.</summary>
+        public static void Start(BootContext ctx)
         {
-            ctx ??= Settings();
-            ctx.Package ??= OpenArt(assetsFolder);
+            ctx.Package ??= OpenArt();
             Entry.Start(ctx);
-            return ctx;
         }
     }
 }

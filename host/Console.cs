@@ -34,25 +34,18 @@ namespace Host
         }
 
         /// <summary>The open page: the topmost active panel under the UI root that is not the dialog (a page, or the HUD).</summary>
-        public static GameObject Page()
+        public static GameObject Page() => Panel(false);
+
+        /// <summary>The dialog when it is shown, else null.</summary>
+        public static GameObject Dialog() => Panel(true);
+
+        private static GameObject Panel(bool dialog)
         {
             var root = UiManager.Instance != null ? UiManager.Instance.transform : null;
             for (int i = (root != null ? root.childCount : 0) - 1; i >= 0; i--)
             {
                 var panel = root.GetChild(i).gameObject;
-                if (panel.activeSelf && panel.GetComponent<ConfirmDialogView>() == null) return panel;
-            }
-            return null;
-        }
-
-        /// <summary>The dialog when it is shown, else null.</summary>
-        public static GameObject Dialog()
-        {
-            var root = UiManager.Instance != null ? UiManager.Instance.transform : null;
-            for (int i = 0; i < (root != null ? root.childCount : 0); i++)
-            {
-                var panel = root.GetChild(i).gameObject;
-                if (panel.activeSelf && panel.GetComponent<ConfirmDialogView>() != null) return panel;
+                if (panel.activeSelf && (panel.GetComponent<ConfirmDialogView>() != null) == dialog) return panel;
             }
             return null;
         }
@@ -104,7 +97,7 @@ namespace Host
             var target = Find(to).OfType<RectTransform>().FirstOrDefault();
             if (!(source is RectTransform start) || target == null) return false;
             var handlers = source.GetComponents<MonoBehaviour>().Where(c => c.enabled).ToArray();
-            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = Centre(start) };
+            var data = new PointerEventData { button = PointerEventData.InputButton.Left, position = Centre(start) };
             foreach (var h in handlers.OfType<IBeginDragHandler>()) h.OnBeginDrag(data);
             data.position = Centre(target);
             foreach (var h in handlers.OfType<IDragHandler>()) h.OnDrag(data);

@@ -32,9 +32,8 @@ namespace GameServer
         readonly CombatUnit[] _initial;
         int _tick, _cast, _spawned;
 
-        public string Id;
         public int Durability, Defeated, LastTick;
-        public bool Won, Finished;
+        public bool Won;
         public readonly int[] Leaks = new int[3];
         /// <summary>Set by <see cref="Trace"/>: the manifest and each event's JSON in order.</summary>
         public CombatTraceManifest Manifest;
@@ -145,7 +144,7 @@ namespace GameServer
 
         void Run(int endTick)
         {
-            var stage = _stage;
+            var stage = _stage; bool finished;
             for (_tick = 1; ; _tick++)
             {
                 int t = _tick;
@@ -197,13 +196,13 @@ namespace GameServer
                         var x = Add("exit", t, 0, e.Id); x.lane = e.Lane; x.leaks = Leaks[e.Lane]; x.durability = Math.Max(0, Durability); x.exited = true;
                     }
                 }
-                Finished = Durability <= 0 || t >= Ticks(stage.timeout) || t >= TickCap;
-                Won = !Finished && _spawned == PrototypeBattle.TotalEnemies && _enemies.All(e => !e.Alive);
-                Finished |= Won;
-                if (Finished || t >= endTick) break;
+                finished = Durability <= 0 || t >= Ticks(stage.timeout) || t >= TickCap;
+                Won = !finished && _spawned == PrototypeBattle.TotalEnemies && _enemies.All(e => !e.Alive);
+                finished |= Won;
+                if (finished || t >= endTick) break;
             }
             LastTick = _tick; Durability = Math.Max(0, Durability);
-            if (Finished) { var end = Add("battle_end", LastTick, 0, 0); end.won = Won; end.durability = Durability; end.defeated = Defeated; }
+            if (finished) { var end = Add("battle_end", LastTick, 0, 0); end.won = Won; end.durability = Durability; end.defeated = Defeated; }
         }
 
         CombatUnit[] Units() => _heroes.Concat(_enemies).Select(u => new CombatUnit
@@ -223,7 +222,6 @@ namespace GameServer
         {
             var events = _events.Where(e => e.tick <= LastTick).OrderBy(e => e.tick).ToArray();
             for (int i = 0; i < events.Length; i++) events[i].seq = i;
-            Id = id;
             Json = events.Select(e => JsonConvert.SerializeObject(e, EventJson)).ToArray();
             Manifest = new CombatTraceManifest
             {

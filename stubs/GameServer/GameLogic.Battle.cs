@@ -8,7 +8,7 @@ namespace GameServer
 {
     public sealed partial class Account
     {
-        /// <summary>The simulation behind Battle (a cache; rebuilt from the snapshot when missing).</summary>
+        /// <summary>The full simulation behind Battle.</summary>
         internal BattleSim Sim;
         internal long BattleStartedAt;
     }
@@ -26,10 +26,9 @@ namespace GameServer
         string BattleBegin(Ctx c)
         {
             var s = c.S; int id = s.selectedStage;
-            if (Busy(s)) return "pending_activity";
-            if (id < 1 || id > Config.stages.Length) return "invalid_stage";
-            if (id > s.UnlockedStage) return "stage_locked";
-            int open = Config.Lanes(id) * 2;
+            var error = Busy(s) ? "pending_activity" : StageError(s, id);
+            if (error != null) return error;
+            int open = OpenSlots(s);
             var formation = s.formation.Select((p, slot) => slot < open ? p : -1).ToArray();
             if (formation.All(p => p < 0)) return "empty_formation";
             return Begin(c, id, 0, formation);
@@ -74,17 +73,15 @@ namespace GameServer
             return sim;
         }
 
-        static BattleSim Sim(Account a) => a.Sim?.Id == a.Battle.id ? a.Sim : a.Sim = Simulate(a.Battle.id, a.Battle.snapshot);
-
-        static bool Pending(Ctx c, string id) => !string.IsNullOrEmpty(id) && id == c.S.pendingBattle && c.A.Battle?.id == id;
+        static bool Pending(Ctx c) => Open(c.S.pendingBattle, c.Cmd.activityId, c.A.Battle?.id);
 
         /// <summary>A page of at most 256 trace events from cursor, with the payload's SHA-256.</summary>
         [Command("battle.events", Revision = false)]
         string BattleEvents(Ctx c)
         {
             string id = c.Cmd.activityId;
-            if (!Pending(c, id)) return "activity_missing";
-            var sim = Sim(c.A); string trace = sim.Manifest.traceId;
+            if (!Pending(c)) return "activity_missing";
+            var sim = c.A.Sim; string trace = sim.Manifest.traceId;
             int cursor = (int?)c.Raw["cursor"] ?? 0, limit = Math.Clamp((int?)c.Raw["limit"] ?? PageLimit, 1, PageLimit), total = sim.Json.Length;
             if ((string)c.Raw["traceId"] != trace || cursor < 0 || cursor >= total) return "invalid_combat_trace";
             int next = Math.Min(total, cursor + limit);
@@ -100,9 +97,9 @@ namespace GameServer
         [Command("battle.finish")]
         string BattleFinish(Ctx c)
         {
-            if (!Pending(c, c.Cmd.activityId)) return "activity_missing";
+            if (!Pending(c)) return "activity_missing";
             if (c.Now < c.A.Battle.readyAt) return "activity_not_ready";
-            Settle(c, Sim(c.A), false);
+            Settle(c, c.A.Sim, false);
             return null;
         }
 
@@ -110,8 +107,8 @@ namespace GameServer
         [Command("battle.abandon")]
         string BattleAbandon(Ctx c)
         {
-            if (!Pending(c, c.Cmd.activityId)) return "activity_missing";
-            var full = Sim(c.A);
+            if (!Pending(c)) return "activity_missing";
+            var full = c.A.Sim;
             long reached = Math.Max(1, (c.Now - c.A.BattleStartedAt) * 20);
             Settle(c, reached >= full.LastTick ? full : Simulate(c.A.Battle.id, c.A.Battle.snapshot, (int)reached), true);
             return null;
@@ -123,7 +120,7 @@ namespace GameServer
             r.id = b.id; r.won = sim.Won && !abandoned; r.durability = sim.Durability; r.defeated = sim.Defeated; r.duration = sim.LastTick * .05f;
             r.stageId = snap.stageId; r.challengeId = snap.challengeId; r.stats = sim.Stats(); r.leaks = (int[])sim.Leaks.Clone();
             r.reward = new StageReward();
-            if (!abandoned) s.dailyProgress[1] = Config.daily.tasks[1].target;
+            if (!abandoned) Progress(s, 1);
             if (snap.challengeId > 0)
             {
                 int i = snap.challengeId - 1, ms = sim.LastTick * 50; var ch = Config.challenges[i];

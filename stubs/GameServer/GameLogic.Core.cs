@@ -27,7 +27,7 @@ namespace GameServer
             if (day <= a.DayIndex) return;
             var s = a.State;
             s.dailyDay += (int)(day - a.DayIndex); a.DayIndex = day;
-            s.signinDays = Math.Min(7, s.signinDays + 1);
+            s.signinDays = Math.Min(Config.daily.signin.Length, s.signinDays + 1);
             s.dailyProgress = new int[3]; s.dailyClaimed = new int[3]; s.shopBought = new int[3];
             s.chestDailyClaimed = 0; s.fishPlayed = 0; s.treasurePlayed = 0; s.treasureSeen = new int[0];
             s.giftSent = new int[0]; s.giftFrom = new int[0];
@@ -74,13 +74,13 @@ namespace GameServer
         string ShotFinish(Ctx c)
         {
             var s = c.S; var shot = c.A.Shot;
-            if (string.IsNullOrEmpty(s.pendingShot) || c.Cmd.activityId != s.pendingShot || shot?.id != s.pendingShot) return "activity_missing";
+            if (!Open(s.pendingShot, c.Cmd.activityId, shot?.id)) return "activity_missing";
             if (c.Now < shot.readyAt) return "activity_not_ready";
             s.shots++;
             int tickets = s.shots == 1 || s.shots % Config.economy.ticketEvery == 0 ? 1 : 0;
             c.Result.reward = Grant(s, new StageReward { candy = shot.candy, coins = shot.coins, tickets = tickets });
             s.lastCandy = shot.candy; s.lastCoins = shot.coins; s.lastShot = shot.id; s.pendingShot = null;
-            s.dailyProgress[0] = Math.Min(Config.daily.tasks[0].target, s.dailyProgress[0] + 1);
+            Progress(s, 0);
             c.A.Shot = null;
             return null;
         }
@@ -135,7 +135,7 @@ namespace GameServer
         string Deploy(Ctx c)
         {
             var s = c.S; int pet = c.Cmd.pet, slot = c.Cmd.slot;
-            if (pet < 0 || pet >= s.stages.Length || s.stages[pet] == 0 || slot < 0 || slot >= OpenSlots(s)) return "invalid_formation";
+            if (!Owned(s, pet) || slot < 0 || slot >= OpenSlots(s)) return "invalid_formation";
             int previous = Array.IndexOf(s.formation, pet);
             if (previous >= 0) s.formation[previous] = s.formation[slot];
             s.formation[slot] = pet;
@@ -173,8 +173,8 @@ namespace GameServer
         string StageSelect(Ctx c)
         {
             var s = c.S; int id = c.Cmd.stageId;
-            if (id < 1 || id > Config.stages.Length) return "invalid_stage";
-            if (id > s.UnlockedStage) return "stage_locked";
+            var error = StageError(s, id);
+            if (error != null) return error;
             s.selectedStage = id;
             c.Result.stageId = id;
             return null;
@@ -196,7 +196,7 @@ namespace GameServer
         {
             var s = c.S; int task = c.Cmd.item;
             if (c.Cmd.day != s.dailyDay) return "daily_expired";
-            if (task < 0 || task >= 3) return "invalid_task";
+            if (task < 0 || task >= Config.daily.tasks.Length) return "invalid_task";
             if (s.dailyClaimed[task] == 1) return "reward_claimed";
             if (s.dailyProgress[task] < Config.daily.tasks[task].target) return "task_incomplete";
             s.dailyClaimed[task] = 1;
@@ -208,7 +208,7 @@ namespace GameServer
         string SigninClaim(Ctx c)
         {
             var s = c.S; int day = c.Cmd.item;
-            if (day < 0 || day >= 7) return "invalid_signin";
+            if (day < 0 || day >= Config.daily.signin.Length) return "invalid_signin";
             if (day >= s.signinDays) return "signin_locked";
             if (s.signinClaimed[day] == 1) return "reward_claimed";
             s.signinClaimed[day] = 1;
@@ -236,8 +236,8 @@ namespace GameServer
         {
             var s = c.S; int pet = c.Cmd.pet;
             if (!Cleared(s, Config.camp.restUnlockStage)) return "camp_rest_locked";
-            if (pet < 0 || pet >= s.stages.Length || s.stages[pet] == 0) return "invalid_pet";
-            s.restPet = pet; s.campInteractions++; s.dailyProgress[2] = 1;
+            if (!Owned(s, pet)) return "invalid_pet";
+            s.restPet = pet; s.campInteractions++; Progress(s, 2);
             c.Result.pet = pet;
             return null;
         }

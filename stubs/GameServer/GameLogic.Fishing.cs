@@ -28,7 +28,7 @@ namespace GameServer
             return null;
         }
 
-        bool FishOpen(Ctx c) => !string.IsNullOrEmpty(c.S.pendingFish) && c.Cmd.activityId == c.S.pendingFish && c.A.Fish?.id == c.S.pendingFish;
+        static bool FishOpen(Ctx c) => Open(c.S.pendingFish, c.Cmd.activityId, c.A.Fish?.id);
 
         /// <summary>Scores the taps (spot indices in taps, round times in ms in tapFish) that fall inside their windows.</summary>
         [Command("fish.finish")]
@@ -42,7 +42,7 @@ namespace GameServer
             if (spots.Length != times.Length || spots.Distinct().Count() != spots.Length || spots.Any(i => i < 0 || i >= fish.spots.Length) || times.Any(t => t < 0 || t > late))
                 return "invalid_fish_tap";
             int score = spots.Select((i, k) => (spot: fish.spots[i], at: times[k])).Where(x => x.at >= x.spot.at && x.at <= x.spot.at + x.spot.window).Sum(x => x.spot.points);
-            var tier = f.tiers.Where(t => score >= t.minScore).OrderBy(t => t.minScore).LastOrDefault();
+            var tier = f.tiers.LastOrDefault(t => score >= t.minScore);
             var r = c.Result; r.id = fish.id; r.fishScore = score; r.reward = tier == null ? new StageReward() : Grant(s, tier.reward);
             s.fishBest = Math.Max(s.fishBest, score); s.pendingFish = null; c.A.Fish = null;
             return null;

@@ -11,12 +11,9 @@ namespace GameServer
         static int[] With(int[] ids, int id) => ids.Contains(id) ? ids : ids.Append(id).ToArray();
         static int[] Without(int[] ids, int id) => ids.Where(x => x != id).ToArray();
 
-        /// <summary>How <paramref name="s"/>'s owner sees player <paramref name="pid"/>.</summary>
-        static string Relation(PrototypeSave s, long pid)
-        {
-            int p = (int)pid;
-            return s.friendBlocked.Contains(p) ? "blocked" : s.friendIds.Contains(p) ? "friend" : s.friendIn.Contains(p) ? "incoming" : s.friendOut.Contains(p) ? "outgoing" : "none";
-        }
+        /// <summary>How <paramref name="s"/>'s owner sees player <paramref name="p"/>.</summary>
+        static string Relation(PrototypeSave s, int p) =>
+            s.friendBlocked.Contains(p) ? "blocked" : s.friendIds.Contains(p) ? "friend" : s.friendIn.Contains(p) ? "incoming" : s.friendOut.Contains(p) ? "outgoing" : "none";
 
         /// <summary>A card: the lineup (formation and the ten pets' stages) and the camp only when asked.</summary>
         static FriendCard Card(Account a, string relation, bool lineup, bool camp) => new FriendCard
@@ -29,7 +26,7 @@ namespace GameServer
         {
             var s = a.State; var f = Config.friends;
             FriendCard[] Rows(int[] ids, string relation) =>
-                ids.Select(id => _accounts.TryGetValue(id, out var o) ? Card(o, relation, relation == "friend", false) : null).Where(x => x != null).ToArray();
+                ids.Select(id => Find(id)).Where(o => o != null).Select(o => Card(o, relation, relation == "friend", false)).ToArray();
             return new FriendBook
             {
                 limit = f.limit, requestLimit = f.requestLimit, blockLimit = f.blockLimit, sendLimit = f.sendLimit, receiveLimit = f.receiveLimit,
@@ -49,11 +46,9 @@ namespace GameServer
         {
             int target = c.Cmd.target, me = (int)c.A.Pid;
             if (target == me) return "friend_self";
-            if (target <= 0 || !_accounts.TryGetValue(target, out var other)) return "friend_missing";
-            var before = ToJson(other.State);
-            Refresh(other, c.Now);
-            var error = act(c.S, other.State, me, target);
-            if (ToJson(other.State) != before) other.State.revision++;
+            var other = Find(target);
+            if (other == null) return "friend_missing";
+            var error = Update(other, c.Now, () => act(c.S, other.State, me, target));
             if (error != null) return error;
             var book = Book(c.A); var relation = Relation(c.S, target);
             book.card = Card(other, relation, relation == "friend" && c.Cmd.action != "friend.lookup", camp);

@@ -27,7 +27,7 @@ namespace GameServer
             var m = FindMail(c.S, id);
             if (m == null) return "not_found";
             if (m.claimed) return "already_claimed";
-            if (m.expired || c.Now >= m.expiresAt) return "expired";
+            if (m.expired) return "expired";
             if (!m.HasAttachment) return "no_attachment";
             var r = Grant(c.S, m.reward);
             m.claimed = m.read = true;

@@ -47,7 +47,6 @@ namespace GameServer
         internal string PasswordHash, Salt;
         internal readonly HashSet<string> Tokens = new HashSet<string>();
         public PrototypeSave State;
-        public long CreatedAt;
         /// <summary>UTC+8 day number of the last daily reset.</summary>
         public long DayIndex;
         public RemoteShot Shot;
@@ -121,17 +120,14 @@ namespace GameServer
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, JsonSettings);
         static T Clone<T>(T value) => FromJson<T>(ToJson(value));
 
-        /// <summary>A copy of every account, for tests.</summary>
-        public IReadOnlyList<Account> Accounts { get { lock (_gate) return _accounts.Values.ToList(); } }
         public Account Find(long pid) { lock (_gate) return _accounts.TryGetValue(pid, out var a) ? a : null; }
-        public Account FindByName(string username) { lock (_gate) return username != null && _byName.TryGetValue(username, out var a) ? a : null; }
 
         /// <summary>Changes an account's state under the lock (tests); the revision rises when it changed.</summary>
         public void Edit(long pid, Action<PrototypeSave> change)
         {
             lock (_gate)
             {
-                var a = _accounts[pid]; var before = ToJson(a.State); var next = Clone(a.State);
+                var a = _accounts[pid]; var before = ToJson(a.State); var next = FromJson<PrototypeSave>(before);
                 change(next);
                 if (!PrototypeGame.Valid(next)) throw new InvalidOperationException("edit makes an invalid state");
                 a.State = next;
@@ -158,7 +154,7 @@ namespace GameServer
             {
                 if (_byName.ContainsKey(username)) { error = "username_taken"; return null; }
                 var now = Now; var salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-                var a = new Account { Pid = _nextPid++, Username = username, Salt = salt, PasswordHash = Hash(salt, password), CreatedAt = now, DayIndex = Day(now) };
+                var a = new Account { Pid = _nextPid++, Username = username, Salt = salt, PasswordHash = Hash(salt, password), DayIndex = Day(now) };
                 a.Name = "探险家" + a.Pid;
                 a.State = NewState(now);
                 _accounts.Add(a.Pid, a); _byName.Add(username, a);
@@ -217,17 +213,7 @@ namespace GameServer
         }
 
         /// <summary>GET /game/state: the refreshed state in a full reply.</summary>
-        public string ReadState(Account a)
-        {
-            lock (_gate)
-            {
-                var c = new Ctx { A = a, Now = Now, Cmd = new PrototypeCommand(), Reply = new PrototypeReply { ok = true } };
-                var before = ToJson(a.State);
-                Refresh(a, c.Now);
-                if (ToJson(a.State) != before) a.State.revision++;
-                return ToJson(Finish(c));
-            }
-        }
+        public string ReadState(Account a) { lock (_gate) return Run(a, new PrototypeCommand(), null); }
 
         /// <summary>POST /game/command: the reply JSON, or null when the body is not a command.</summary>
         public string Execute(Account a, string body)
@@ -245,46 +231,61 @@ namespace GameServer
                     var replay = JObject.Parse(stored); replay["replayed"] = true;
                     return replay.ToString(Formatting.None);
                 }
-                var c = new Ctx { A = a, Cmd = cmd, Raw = raw, Now = Now, Reply = new PrototypeReply { ok = true, action = cmd.action } };
-                var before = ToJson(a.State);
-                var revision = a.State.revision;
-                Refresh(a, c.Now);
-                string error;
-                if (!_commands.TryGetValue(cmd.action, out var handler)) error = "unknown_action";
-                else if (handler.Revision && cmd.revision != revision) error = "stale_revision";
-                else
-                {
-                    var keep = ToJson(a.State);
-                    var records = (a.Shot, a.Battle, a.Fish, a.LastBattleResult, a.LastCaptureResult);
-                    try { error = handler.Run(c); }
-                    catch (Exception e) { Console.Error.WriteLine("[GameServer] " + cmd.action + " failed: " + e); error = "server_error"; }
-                    if (error == null && !PrototypeGame.Valid(a.State)) { Console.Error.WriteLine("[GameServer] " + cmd.action + " made an invalid state"); error = "server_error"; }
-                    if (error != null)
-                    {
-                        a.State = FromJson<PrototypeSave>(keep);
-                        (a.Shot, a.Battle, a.Fish, a.LastBattleResult, a.LastCaptureResult) = records;
-                        c.Custom = null;
-                    }
-                }
-                if (ToJson(a.State) != before) a.State.revision++;
-                if (error != null) { c.Reply.ok = false; c.Reply.error = error; c.Reply.result = null; c.Reply.rank = null; c.Reply.friends = null; }
-                var json = ToJson(c.Custom ?? Finish(c));
+                var json = Run(a, cmd, raw);
                 a.Replies[cmd.requestId] = json; a.ReplyOrder.Enqueue(cmd.requestId);
                 while (a.ReplyOrder.Count > StoredReplies) a.Replies.Remove(a.ReplyOrder.Dequeue());
                 return json;
             }
         }
 
-        void Refresh(Account a, long now) { foreach (var r in _refreshers) r(a, now); }
+        /// <summary>Refreshes the state, runs the command (none when raw is null: a state read) and builds the reply.</summary>
+        string Run(Account a, PrototypeCommand cmd, JObject raw)
+        {
+            var c = new Ctx { A = a, Cmd = cmd, Raw = raw, Now = Now, Reply = new PrototypeReply { ok = true, action = cmd.action } };
+            var error = Update(a, c.Now, () => raw == null ? null : Handle(c));
+            if (error != null) c.Reply = new PrototypeReply { action = cmd.action, error = error };
+            return ToJson(c.Custom ?? Finish(c));
+        }
+
+        /// <summary>Runs the command's handler; on an error the state and activity records are put back.</summary>
+        string Handle(Ctx c)
+        {
+            var a = c.A; var cmd = c.Cmd;
+            if (!_commands.TryGetValue(cmd.action, out var handler)) return "unknown_action";
+            if (handler.Revision && cmd.revision != a.State.revision) return "stale_revision";
+            var keep = ToJson(a.State);
+            var records = (a.Shot, a.Battle, a.Sim, a.Fish, a.LastBattleResult, a.LastCaptureResult);
+            string error;
+            try { error = handler.Run(c); }
+            catch (Exception e) { Console.Error.WriteLine("[GameServer] " + cmd.action + " failed: " + e); error = "server_error"; }
+            if (error == null && !PrototypeGame.Valid(a.State)) { Console.Error.WriteLine("[GameServer] " + cmd.action + " made an invalid state"); error = "server_error"; }
+            if (error != null)
+            {
+                a.State = FromJson<PrototypeSave>(keep);
+                (a.Shot, a.Battle, a.Sim, a.Fish, a.LastBattleResult, a.LastCaptureResult) = records;
+                c.Custom = null;
+            }
+            return error;
+        }
+
+        /// <summary>Refreshes the account, runs act on it and raises the revision by one when the state changed.</summary>
+        string Update(Account a, long now, Func<string> act)
+        {
+            var before = ToJson(a.State);
+            foreach (var r in _refreshers) r(a, now);
+            var error = act();
+            if (ToJson(a.State) != before) a.State.revision++;
+            return error;
+        }
 
         /// <summary>Fills the parts every reply carries: state, config, statuses and open activities.</summary>
         PrototypeReply Finish(Ctx c)
         {
             var r = c.Reply; var s = c.A.State;
             r.serverTime = c.Now; r.state = s; r.config = Config; r.configVersion = Config.version;
-            if (!string.IsNullOrEmpty(s.pendingShot) && c.A.Shot?.id == s.pendingShot) r.shot = c.A.Shot;
-            if (!string.IsNullOrEmpty(s.pendingBattle) && c.A.Battle?.id == s.pendingBattle) r.battle = c.A.Battle;
-            if (!string.IsNullOrEmpty(s.pendingFish) && c.A.Fish?.id == s.pendingFish) r.fish = c.A.Fish;
+            if (c.A.Shot?.id == s.pendingShot) r.shot = c.A.Shot;
+            if (c.A.Battle?.id == s.pendingBattle) r.battle = c.A.Battle;
+            if (c.A.Fish?.id == s.pendingFish) r.fish = c.A.Fish;
             r.lastBattleResult = c.A.LastBattleResult; r.lastCaptureResult = c.A.LastCaptureResult;
             r.capture = CaptureStatus(s);
             r.daily = new DailyStatus { day = s.dailyDay, resetAt = NextReset(c.Now) };
@@ -294,16 +295,23 @@ namespace GameServer
 
         // ---- helpers shared by the command files ----
 
+        /// <summary>Whether the command's activity is the open one the state names and the server recorded.</summary>
+        static bool Open(string pending, string activity, string record) => !string.IsNullOrEmpty(pending) && activity == pending && record == pending;
         /// <summary>True while a shot, battle or fishing round is open.</summary>
         public static bool Busy(PrototypeSave s) => !string.IsNullOrEmpty(s.pendingShot) || !string.IsNullOrEmpty(s.pendingBattle) || !string.IsNullOrEmpty(s.pendingFish);
         /// <summary>Whether 1-based stage <paramref name="stage"/> is cleared (0 = always).</summary>
         public static bool Cleared(PrototypeSave s, int stage) => stage <= 0 || s.clearedStages[stage - 1] == 1;
         public static int ClearedCount(PrototypeSave s) => s.clearedStages.Count(x => x == 1);
+        static bool Owned(PrototypeSave s, int pet) => pet >= 0 && pet < s.stages.Length && s.stages[pet] > 0;
+        /// <summary>Why story stage <paramref name="id"/> cannot be played, or null.</summary>
+        string StageError(PrototypeSave s, int id) => id < 1 || id > Config.stages.Length ? "invalid_stage" : id > s.UnlockedStage ? "stage_locked" : null;
+        /// <summary>One step of daily task <paramref name="task"/>, up to its target.</summary>
+        void Progress(PrototypeSave s, int task) => s.dailyProgress[task] = Math.Min(Config.daily.tasks[task].target, s.dailyProgress[task] + 1);
         /// <summary>Adds a reward to the state and returns a copy of it for the result.</summary>
         public static StageReward Grant(PrototypeSave s, StageReward r)
         {
             s.coins += r.coins; s.candy += r.candy; s.balls += r.balls; s.tickets += r.tickets;
-            return new StageReward { coins = r.coins, candy = r.candy, balls = r.balls, tickets = r.tickets };
+            return Clone(r);
         }
         /// <summary>Spends one ball; leaving a full stack restarts the recovery clock.</summary>
         public void SpendBall(PrototypeSave s, long now)

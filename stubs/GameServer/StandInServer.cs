@@ -14,8 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -28,16 +26,14 @@ namespace GameServer
     /// <summary>A <c>hello</c> received on the game socket.</summary>
     public sealed class HelloMessage
     {
-        /// <summary>Pid of the socket's session, and the pid, versions and text the client sent.</summary>
+        /// <summary>Pid of the socket's session, and the pid and versions the client sent.</summary>
         public long SessionPid, Pid;
-        public int Proto;
-        public string App, Res, Text;
+        public string App, Res;
     }
 
     /// <summary>The running server: start it, push maintenance, read what reached it, stop it.</summary>
     public sealed class StandInServer : IAsyncDisposable
     {
-        public const string Subject = "CN=GameServer Stand-in";
         readonly WebApplication _app;
         readonly CancellationTokenSource _stop = new CancellationTokenSource();
         readonly ConcurrentDictionary<Peer, byte> _sockets = new ConcurrentDictionary<Peer, byte>();
@@ -47,7 +43,6 @@ namespace GameServer
         public GameLogic Logic { get; }
         public int Port { get; private set; }
         public string HttpBase => "https://127.0.0.1:" + Port;
-        public X509Certificate2 Certificate { get; }
         /// <summary>Sockets open now.</summary>
         public int SocketCount => _sockets.Count;
         public IReadOnlyList<HelloMessage> Hellos { get { lock (_hellos) return _hellos.ToList(); } }
@@ -59,12 +54,12 @@ namespace GameServer
         StandInServer(int port, GameLogic logic)
         {
             Logic = logic;
-            Certificate = MakeCertificate();
+            var certificate = MakeCertificate();
             var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.ClearProviders();
             builder.Services.AddSingleton<IHostLifetime, QuietLifetime>();
             builder.WebHost.UseKestrelHttpsConfiguration();
-            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.UseHttps(Certificate)));
+            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.UseHttps(certificate)));
             _app = builder.Build();
             _app.UseWebSockets();
             _app.MapPost("/register", c => Auth(c, true));
@@ -79,8 +74,7 @@ namespace GameServer
         {
             var server = new StandInServer(port, logic ?? new GameLogic(configPath));
             await server._app.StartAsync();
-            var address = server._app.Services.GetService(typeof(IServer)) is IServer s ? s.Features.Get<IServerAddressesFeature>()?.Addresses.First() : null;
-            server.Port = new Uri(address).Port;
+            server.Port = new Uri(server._app.Urls.First()).Port;
             return server;
         }
 
@@ -106,7 +100,7 @@ namespace GameServer
         static X509Certificate2 MakeCertificate()
         {
             using var key = RSA.Create(2048);
-            var request = new CertificateRequest(Subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var request = new CertificateRequest("CN=GameServer Stand-in", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var names = new SubjectAlternativeNameBuilder();
             names.AddDnsName("api.example"); names.AddDnsName("localhost"); names.AddIpAddress(IPAddress.Loopback);
             request.CertificateExtensions.Add(names.Build());
@@ -189,8 +183,7 @@ namespace GameServer
             if ((string)message["op"] != "hello") return;
             var hello = new HelloMessage
             {
-                SessionPid = sessionPid, Pid = (long?)message["pid"] ?? 0, Proto = (int?)message["proto"] ?? 0,
-                App = (string)message["app"], Res = (string)message["res"], Text = text
+                SessionPid = sessionPid, Pid = (long?)message["pid"] ?? 0, App = (string)message["app"], Res = (string)message["res"]
             };
             lock (_hellos) _hellos.Add(hello);
         }

@@ -6,17 +6,16 @@
 //     package.InitializeFromFolder(assetsFolder);   // null: STANDIN_ASSETS, else nearest .../Assets with Bundles
 //
 // Asset files (all JSON), chosen by extension:
-//   .prefab       { "name", "active" (default true), "tag", "components": { key: { member: value } }, "children": [nodes] }
+//   .prefab       { "name", "active" (default true), "components": { key: { member: value } }, "children": [nodes] }
 //                 key: an engine type's simple name (UnityEngine, .UI, .EventSystems, .U2D, TMPro) or a script's
 //                 full type name; "RectTransform" makes the node's transform a RectTransform. Members are fields
 //                 (public or [SerializeField]) or settable public properties; values are JSON converted to the
 //                 member's type (structs and [Serializable] classes member by member, arrays and lists item by item).
 //                 Special values: {"$ref": "Path/In/Asset"} ("" = root: the GameObject, its Transform or its component
 //                 of the member's type), {"$asset": "Assets/..."} (another asset), {"$blank": "Name"} (a new named object
-//                 of the member's type: art placeholder), {"$mesh": {"vertices": [...], "triangles": [...]}},
-//                 {"$sprite": "AtlasName/SpriteName"} (a sprite of an atlas bound late: an Image showing it gets no sprite
-//                 until SpriteAtlasManager.atlasRequested's callback delivers that atlas).
-//   .mat          { "name", "shader": "Shader/Name", "colors": { "_Key": {"r","g","b","a"} }, "floats": { "_X": 1 } }
+//                 of the member's type: art placeholder), {"$sprite": "AtlasName/SpriteName"} (a sprite of an atlas bound
+//                 late: an Image showing it gets no sprite until SpriteAtlasManager.atlasRequested's callback delivers that atlas).
+//   .mat          { "name", "shader": "Shader/Name", "colors": { "_Key": {"r","g","b","a"} } }
 //   .spriteatlas  { "name", "sprites": ["a", "b"] }  (blank placeholder sprites)
 using System;
 using System.Collections;
@@ -71,7 +70,6 @@ namespace YooAsset
             var go = EngineLoop.CreateAssetObject((string)node["name"] ?? "GameObject", components?["RectTransform"] != null);
             if (parent != null) go.transform.SetParent(parent, false);
             _nodes.TryAdd(path, go);
-            if (node["tag"] != null) go.tag = (string)node["tag"];
             foreach (var entry in components?.Properties() ?? Enumerable.Empty<JProperty>())
             {
                 var type = ComponentType(entry.Name);
@@ -138,13 +136,7 @@ namespace YooAsset
                     if (parts.Length != 2 || parts[0].Length == 0 || parts[1].Length == 0) throw new InvalidDataException("$sprite is not Atlas/Sprite: " + o["$sprite"]);
                     return Sprite.LateBound(parts[0], parts[1]);
                 }
-                if (o["$mesh"] != null)
-                    return new Mesh
-                    {
-                        vertices = (Vector3[])Convert(o["$mesh"]["vertices"], typeof(Vector3[])),
-                        triangles = (int[])Convert(o["$mesh"]["triangles"], typeof(int[])),
-                    };
-                if (!typeof(Object).IsAssignableFrom(type) && !type.IsPrimitive && !typeof(IDictionary).IsAssignableFrom(type))
+                if (!typeof(Object).IsAssignableFrom(type))
                 {
                     var value = Activator.CreateInstance(type, true);
                     foreach (var member in o.Properties()) SetMember(value, member.Name, member.Value);
@@ -180,8 +172,6 @@ namespace YooAsset
             var material = new Material(Shader.Find((string)json["shader"])) { name = (string)json["name"] ?? "" };
             foreach (var color in (json["colors"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 material.SetColor(color.Name, (Color)Convert(color.Value, typeof(Color)));
-            foreach (var number in (json["floats"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
-                material.SetFloat(number.Name, (float)number.Value);
             return material;
         }
 

@@ -51,16 +51,11 @@ namespace YooAsset
         private readonly Dictionary<string, string> _files = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly Dictionary<string, string> _addresses = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly Dictionary<string, UnityEngine.Object> _loaded = new Dictionary<string, UnityEngine.Object>(StringComparer.Ordinal);
-        private readonly HashSet<string> _loading = new HashSet<string>(StringComparer.Ordinal);
+        private readonly string _name;
 
-        internal ResourcePackage(string packageName) { PackageName = packageName; }
-
-        public string PackageName { get; }
+        internal ResourcePackage(string packageName) { _name = packageName; }
 
         public EOperationStatus InitializeStatus { get; private set; } = EOperationStatus.None;
-
-        /// <summary>Stand-in only: the Assets folder the package was opened over.</summary>
-        public string AssetsFolder { get; private set; }
 
         /// <summary>
         /// Stand-in only: opens the package over an <c>Assets</c> folder (null: env var STANDIN_ASSETS, else the
@@ -71,14 +66,14 @@ namespace YooAsset
             _files.Clear();
             _addresses.Clear();
             _loaded.Clear();
-            AssetsFolder = assetsFolder ?? DefaultAssetsFolder();
-            if (AssetsFolder == null || !Directory.Exists(AssetsFolder))
+            var folder = assetsFolder ?? DefaultAssetsFolder();
+            if (folder == null || !Directory.Exists(folder))
                 return InitializeStatus = EOperationStatus.Failed;
-            AssetsFolder = Path.GetFullPath(AssetsFolder);
-            foreach (var file in Directory.EnumerateFiles(AssetsFolder, "*", SearchOption.AllDirectories))
+            folder = Path.GetFullPath(folder);
+            foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
             {
                 if (file.EndsWith(".meta", StringComparison.Ordinal)) continue;
-                var location = "Assets/" + Path.GetRelativePath(AssetsFolder, file).Replace('\\', '/');
+                var location = "Assets/" + Path.GetRelativePath(folder, file).Replace('\\', '/');
                 _files[location] = file;
                 var address = Path.GetFileNameWithoutExtension(file);
                 if (!_addresses.TryAdd(address, location))
@@ -126,8 +121,7 @@ namespace YooAsset
         }
 
         /// <summary>Engine scenes are not written in the stand-in, so a scene load always fails.</summary>
-        public SceneHandle LoadSceneAsync(string location, LoadSceneMode sceneMode = LoadSceneMode.Single,
-            LocalPhysicsMode physicsMode = LocalPhysicsMode.None, bool suspendLoad = false)
+        public SceneHandle LoadSceneAsync(string location, LoadSceneMode sceneMode, LocalPhysicsMode physicsMode, bool suspendLoad)
         {
             return new SceneHandle("scene not found: " + location);
         }
@@ -135,9 +129,8 @@ namespace YooAsset
         /// <summary>Loads (or takes from the cache) the asset at a location; throws with the reason on failure.</summary>
         internal UnityEngine.Object LoadNow(string location)
         {
-            var path = Resolve(location) ?? throw new FileNotFoundException("Location not found in package " + PackageName + ": " + location);
+            var path = Resolve(location) ?? throw new FileNotFoundException("Location not found in package " + _name + ": " + location);
             if (_loaded.TryGetValue(path, out var cached) && cached != null) return cached;
-            if (!_loading.Add(path)) throw new InvalidDataException("Asset refers to itself: " + path);
             try
             {
                 return _loaded[path] = AssetReader.Read(this, path, _files[path]);
@@ -146,15 +139,11 @@ namespace YooAsset
             {
                 throw new InvalidDataException("Bad asset " + path + ": " + (e is System.Reflection.TargetInvocationException ? e.InnerException : e).Message, e);
             }
-            finally
-            {
-                _loading.Remove(path);
-            }
         }
     }
 
     /// <summary>A yieldable asset load; done from the frame after it was made.</summary>
-    public sealed class AssetHandle : IEnumerator, IDisposable
+    public sealed class AssetHandle : IEnumerator
     {
         private readonly UnityEngine.Object _asset;
         private readonly string _error;
@@ -167,22 +156,16 @@ namespace YooAsset
             _error = error;
         }
 
-        public bool IsValid => !_released;
-
         public bool IsDone => Time.frameCount >= _doneFrame;
 
         public EOperationStatus Status => !IsDone ? EOperationStatus.Processing : _error == null ? EOperationStatus.Succeed : EOperationStatus.Failed;
 
         public string Error => IsDone ? _error : null;
 
-        public UnityEngine.Object AssetObject => !_released && Status == EOperationStatus.Succeed ? _asset : null;
-
-        public T GetAssetObject<T>() where T : UnityEngine.Object => AssetObject as T;
+        public T GetAssetObject<T>() where T : UnityEngine.Object => !_released && Status == EOperationStatus.Succeed ? _asset as T : null;
 
         /// <summary>Drops the handle; a coroutine waiting on it goes on.</summary>
         public void Release() => _released = true;
-
-        public void Dispose() => Release();
 
         object IEnumerator.Current => null;
 

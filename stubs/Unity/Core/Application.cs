@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine
 {
     /// <summary>Kind of an engine log message.</summary>
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     /// <summary>Writes to the engine log; it prints nothing itself (see Application.logMessageReceived).</summary>
     public static class Debug
@@ -41,13 +41,10 @@ namespace UnityEngine
     {
     }
 
-    /// <summary>Inspector slider range for a field.</summary>
+    /// <summary>Inspector slider range for a field (no inspector here).</summary>
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class RangeAttribute : Attribute
     {
-        public readonly float min;
-        public readonly float max;
-
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+        public RangeAttribute(float min, float max) { }
     }
 }

@@ -25,7 +25,7 @@ namespace UnityEngine
         /// <summary>Makes a GameObject that is not in the scene (an asset): no lifecycle, not found, kept by ResetScene.</summary>
         public static GameObject CreateAssetObject(string name, bool rectTransform)
         {
-            var go = new GameObject(name, rectTransform, true);
+            var go = new GameObject(name, rectTransform);
             go._asset = true;
             return go;
         }
@@ -260,7 +260,6 @@ namespace UnityEngine
                 co.WaitFrame = Time.frameCount;
                 switch (current)
                 {
-                    case WaitForSeconds w: co.Due = Time.time + w.Seconds; return;
                     case WaitForSecondsRealtime r: co.Due = Time.realtimeSinceStartupAsDouble + r.Seconds; return;
                     case AsyncOperation op: if (op.isDone) continue; return;
                     case Coroutine other: if (other.Done) continue; return;
@@ -277,13 +276,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Base of values a coroutine may yield.</summary>
-    public class YieldInstruction
-    {
-    }
-
     /// <summary>A running coroutine; yielding it waits until it ends.</summary>
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour Owner;
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
@@ -302,7 +296,6 @@ namespace UnityEngine
         {
             switch (Wait)
             {
-                case WaitForSeconds _: return Time.time >= Due;
                 case WaitForSecondsRealtime _: return Time.realtimeSinceStartupAsDouble >= Due;
                 case AsyncOperation op: return op.isDone;
                 case Coroutine other: return other.Done;
@@ -312,23 +305,13 @@ namespace UnityEngine
     }
 
     /// <summary>An engine operation that finishes later; subclasses say when it is done.</summary>
-    public class AsyncOperation : YieldInstruction
+    public abstract class AsyncOperation
     {
-        public virtual bool isDone => true;
-
-        public virtual float progress => isDone ? 1f : 0f;
-    }
-
-    /// <summary>Waits the given scaled seconds.</summary>
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
+        public abstract bool isDone { get; }
     }
 
     /// <summary>Waits the given real seconds.</summary>
-    public sealed class WaitForSecondsRealtime : YieldInstruction
+    public sealed class WaitForSecondsRealtime
     {
         internal readonly float Seconds;
 

@@ -10,28 +10,19 @@ namespace UnityEngine
         [NonSerialized] internal readonly List<Component> _components = new List<Component>();
         [NonSerialized] internal bool _activeSelf = true;
         [NonSerialized] internal bool _asset;
-        private string _tag = "Untagged";
 
-        public GameObject(string name) : this(name, false, true) { }
+        public GameObject(string name) : this(name, false) { }
 
-        public GameObject(string name, params Type[] components) : this(name, Array.IndexOf(components, typeof(RectTransform)) >= 0, true)
-        {
-            foreach (var type in components)
-                if (type != typeof(RectTransform)) AddComponent(type);
-        }
-
-        internal GameObject(string name, bool rectTransform, bool register)
+        internal GameObject(string name, bool rectTransform)
         {
             this.name = name;
             var t = rectTransform ? new RectTransform() : new Transform();
             t._gameObject = this;
             _components.Add(t);
-            if (register) EngineLoop.Register(this);
+            EngineLoop.Register(this);
         }
 
         public Transform transform => (Transform)_components[0];
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => _activeSelf;
 
@@ -56,11 +47,9 @@ namespace UnityEngine
             }
         }
 
-        public string tag { get => _tag; set => _tag = value ?? "Untagged"; }
+        public string tag { get; set; } = "Untagged";
 
         public int layer { get; set; }
-
-        public bool CompareTag(string tag) => _tag == tag;
 
         public void SetActive(bool value)
         {
@@ -114,18 +103,14 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-        public T GetComponentInChildren<T>(bool includeInactive)
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             var all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
         }
 
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
         /// <summary>Components of this object and its descendants, depth first.</summary>
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             if (includeInactive || activeInHierarchy) Collect(this, includeInactive, list);

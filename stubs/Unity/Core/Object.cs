@@ -7,13 +7,11 @@ using System.Reflection;
 namespace UnityEngine
 {
     /// <summary>Sort order for FindObjectsByType.</summary>
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     /// <summary>Base of every engine object; a destroyed object compares equal to null.</summary>
     public class Object
     {
-        private static int _nextId;
-        [NonSerialized] private readonly int _id = System.Threading.Interlocked.Increment(ref _nextId);
         [NonSerialized] private string _name = "";
         [NonSerialized] internal bool _destroyed;
         [NonSerialized] internal bool _destroyPending;
@@ -25,7 +23,7 @@ namespace UnityEngine
 
         public override bool Equals(object other) => other is Object o ? this == o : other == null && _destroyed;
 
-        public override int GetHashCode() => _id;
+        public override int GetHashCode() => base.GetHashCode();
 
         public static bool operator ==(Object a, Object b)
         {
@@ -36,20 +34,17 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => !(o is null) && !o._destroyed;
-
         /// <summary>Destroys at the end of the frame (OnDisable, OnDestroy, then null).</summary>
         public static void Destroy(Object obj) => EngineLoop.ScheduleDestroy(obj);
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, true);
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object =>
-            (T)Cloner.Clone(original, parent, false, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Cloner.Clone(original, parent, worldPositionStays, false);
+            (T)Cloner.Clone(original, parent, worldPositionStays);
 
         /// <summary>Active scene objects of type T (components, or GameObjects).</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -62,7 +57,6 @@ namespace UnityEngine
                 foreach (var c in go._components)
                     if (c is T t) found.Add(t);
             }
-            if (sortMode == FindObjectsSortMode.InstanceID) found.Sort((x, y) => x._id.CompareTo(y._id));
             return found.ToArray();
         }
     }
@@ -72,7 +66,7 @@ namespace UnityEngine
     {
         private static readonly Dictionary<Type, FieldInfo[]> _fields = new Dictionary<Type, FieldInfo[]>();
 
-        internal static Object Clone(Object original, Transform parent, bool worldStays, bool keepWorld)
+        internal static Object Clone(Object original, Transform parent, bool worldStays)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             var srcGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -83,13 +77,13 @@ namespace UnityEngine
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
-            var map = new Dictionary<object, object>(ReferenceEquals.Comparer);
+            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var root = CopyNode(srcGo, map);
             root.name = srcGo.name + "(Clone)";
             foreach (var pair in map)
                 if (pair.Key is Component c) CopyFields(c, (Component)pair.Value, map);
             var t = root.transform;
-            if (keepWorld || worldStays)
+            if (worldStays)
             {
                 t.position = srcGo.transform.position;
                 t.rotation = srcGo.transform.rotation;
@@ -102,7 +96,7 @@ namespace UnityEngine
 
         private static GameObject CopyNode(GameObject src, Dictionary<object, object> map)
         {
-            var go = new GameObject(src.name, src.transform is RectTransform, true);
+            var go = new GameObject(src.name, src.transform is RectTransform);
             map[src] = go;
             go._activeSelf = src._activeSelf;
             go.tag = src.tag;
@@ -152,7 +146,7 @@ namespace UnityEngine
                 copy = na;
                 return true;
             }
-            if (v is IList list && vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(List<>))
+            if (v is IList list && JsonUtility.IsList(vt))
             {
                 var et = vt.GetGenericArguments()[0];
                 var nl = (IList)Activator.CreateInstance(vt);
@@ -172,7 +166,7 @@ namespace UnityEngine
         {
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
             if (t.IsArray) return t.GetArrayRank() == 1 && IsSerializable(t.GetElementType());
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return IsSerializable(t.GetGenericArguments()[0]);
+            if (JsonUtility.IsList(t)) return IsSerializable(t.GetGenericArguments()[0]);
             return !t.IsAbstract && !t.IsInterface && !typeof(Delegate).IsAssignableFrom(t) && t.Assembly != typeof(object).Assembly && t.IsDefined(typeof(SerializableAttribute), false)
                 && (t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null);
         }
@@ -194,13 +188,6 @@ namespace UnityEngine
                 }
                 return _fields[type] = result.ToArray();
             }
-        }
-
-        private sealed class ReferenceEquals : IEqualityComparer<object>
-        {
-            internal static readonly ReferenceEquals Comparer = new ReferenceEquals();
-            bool IEqualityComparer<object>.Equals(object x, object y) => object.ReferenceEquals(x, y);
-            int IEqualityComparer<object>.GetHashCode(object o) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o);
         }
     }
 }

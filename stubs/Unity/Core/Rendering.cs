@@ -5,13 +5,13 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     /// <summary>How a camera clears its target.</summary>
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     /// <summary>Kind of light.</summary>
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Directional = 1, Point = 2 }
 
     /// <summary>Render texture pixel format.</summary>
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum RenderTextureFormat { ARGB32 }
 
     /// <summary>A camera: keeps its settings and projects points (nothing is drawn).</summary>
     public sealed class Camera : Behaviour
@@ -34,36 +34,23 @@ namespace UnityEngine
             get
             {
                 foreach (var go in EngineLoop.SceneObjects())
-                    if (go.CompareTag("MainCamera") && go.activeInHierarchy)
+                    if (go.tag == "MainCamera" && go.activeInHierarchy)
                         foreach (var c in go._components)
                             if (c is Camera cam && cam.enabled) return cam;
                 return null;
             }
         }
 
-        private Vector2 PixelSize => targetTexture != null ? new Vector2(targetTexture.width, targetTexture.height) : new Vector2(Screen.width, Screen.height);
-
-        /// <summary>Half the view height at distance 1 (perspective) or in world units (orthographic).</summary>
-        private float HalfHeight => orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-
         /// <summary>Viewport point (0..1 across the view, z = distance in front of the camera).</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             var t = transform;
             var v = Quaternion.Inverse(t.rotation) * (position - t.position);
-            float aspect = PixelSize.x / PixelSize.y, h = HalfHeight;
+            float aspect = targetTexture != null ? (float)targetTexture.width / targetTexture.height : (float)Screen.width / Screen.height;
+            // Half the view height at distance 1 (perspective) or in world units (orthographic).
+            float h = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             float scale = orthographic ? 1f : (Math.Abs(v.z) < 1e-6f ? 1e-6f : v.z);
             return new Vector3(0.5f + v.x / scale / (2f * h * aspect), 0.5f + v.y / scale / (2f * h), v.z);
-        }
-
-        /// <summary>A ray from the camera through a screen (or target texture) pixel.</summary>
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            var t = transform;
-            float aspect = PixelSize.x / PixelSize.y, h = HalfHeight;
-            float x = (pos.x / PixelSize.x - 0.5f) * 2f * h * aspect, y = (pos.y / PixelSize.y - 0.5f) * 2f * h;
-            if (orthographic) return new Ray(t.position + t.rotation * new Vector3(x, y, 0f), t.forward);
-            return new Ray(t.position, t.rotation * new Vector3(x, y, 1f));
         }
     }
 
@@ -78,68 +65,40 @@ namespace UnityEngine
     /// <summary>A named shader.</summary>
     public sealed class Shader : Object
     {
-        private static readonly Dictionary<string, Shader> _shaders = new Dictionary<string, Shader>();
-
         private Shader() { }
 
         public bool isSupported => true;
 
-        /// <summary>The shader of that name (one object per name).</summary>
-        public static Shader Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            if (!_shaders.TryGetValue(name, out var s) || s == null) _shaders[name] = s = new Shader { name = name };
-            return s;
-        }
+        /// <summary>The shader of that name.</summary>
+        public static Shader Find(string name) => string.IsNullOrEmpty(name) ? null : new Shader { name = name };
     }
 
-    /// <summary>A material: a shader and named colors and floats.</summary>
+    /// <summary>A material: a shader and named colors.</summary>
     public sealed class Material : Object
     {
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
-        private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
 
-        private Material() { }
-
-        public Shader shader { get; set; }
+        public Shader shader { get; }
 
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : new Color(0f, 0f, 0f, 0f);
 
         public void SetColor(string name, Color value) => _colors[name] = value;
-
-        public float GetFloat(string name) => _floats.TryGetValue(name, out var f) ? f : 0f;
-
-        public void SetFloat(string name, float value) => _floats[name] = value;
     }
 
-    /// <summary>Base of textures: a size.</summary>
-    public class Texture : Object
-    {
-        protected Texture() { }
-
-        public virtual int width { get; set; }
-
-        public virtual int height { get; set; }
-    }
-
-    /// <summary>A texture a camera renders into.</summary>
-    public sealed class RenderTexture : Texture
+    /// <summary>A texture a camera renders into: a size.</summary>
+    public sealed class RenderTexture : Object
     {
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
-        private RenderTexture() { }
+        public int width { get; }
 
-        public int depth { get; set; }
-
-        public RenderTextureFormat format { get; set; }
+        public int height { get; }
 
         public bool Create() => true;
 
@@ -154,15 +113,11 @@ namespace UnityEngine
         public int[] triangles { get; set; } = new int[0];
     }
 
-    /// <summary>Base of colliders.</summary>
-    public class Collider : Component
+    /// <summary>A collider shaped by a mesh; rays hit its triangles (both faces) in world space.</summary>
+    public sealed class MeshCollider : Component
     {
         public bool enabled { get; set; } = true;
-    }
 
-    /// <summary>A collider shaped by a mesh; rays hit its triangles (both faces) in world space.</summary>
-    public sealed class MeshCollider : Collider
-    {
         public Mesh sharedMesh { get; set; }
 
         /// <summary>Nearest hit of the ray within maxDistance.</summary>
@@ -184,7 +139,7 @@ namespace UnityEngine
                 {
                     best = t;
                     found = true;
-                    hitInfo = new RaycastHit(ray.GetPoint(t), Vector3.Cross(b - a, c - a).normalized, t, this);
+                    hitInfo = new RaycastHit(ray.GetPoint(t), t);
                 }
             }
             return found;
@@ -212,21 +167,15 @@ namespace UnityEngine
     /// <summary>Where a ray hit a collider.</summary>
     public struct RaycastHit
     {
-        internal RaycastHit(Vector3 point, Vector3 normal, float distance, Collider collider)
+        internal RaycastHit(Vector3 point, float distance)
         {
             this.point = point;
-            this.normal = normal;
             this.distance = distance;
-            this.collider = collider;
         }
 
         public Vector3 point { get; }
 
-        public Vector3 normal { get; }
-
         public float distance { get; }
-
-        public Collider collider { get; }
     }
 
     /// <summary>Physics scene calls (transforms are always in sync here).</summary>

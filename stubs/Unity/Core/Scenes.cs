@@ -4,10 +4,10 @@ using System;
 namespace UnityEngine.SceneManagement
 {
     /// <summary>How a scene load adds to the open scenes.</summary>
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Additive = 1 }
 
     /// <summary>Physics scene kind for a loaded scene.</summary>
-    public enum LocalPhysicsMode { None, Physics2D, Physics3D }
+    public enum LocalPhysicsMode { None }
 
     /// <summary>A loaded engine scene; the default value is an invalid scene (no scene files exist here).</summary>
     public struct Scene

@@ -19,8 +19,6 @@ namespace UnityEngine
 
         public Transform parent => _parent;
 
-        public Transform root => _parent == null ? this : _parent.root;
-
         public int childCount => _children.Count;
 
         public Transform GetChild(int index) => _children[index];
@@ -97,7 +95,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
 
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles => _localRotation.eulerAngles;
 
         public Vector3 position
         {
@@ -122,8 +120,6 @@ namespace UnityEngine
         private static float Div(float a, float b) => b == 0f ? a : a / b;
 
         public Vector3 forward => rotation * Vector3.forward;
-
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 up => rotation * Vector3.up;
 
@@ -166,25 +162,19 @@ namespace UnityEngine
     /// A RectTransform without a RectTransform parent is a root canvas covering the screen (its world space is screen pixels).</summary>
     public sealed class RectTransform : Transform
     {
-        internal Vector2 _anchorMin = new Vector2(0.5f, 0.5f);
-        internal Vector2 _anchorMax = new Vector2(0.5f, 0.5f);
-        internal Vector2 _pivot = new Vector2(0.5f, 0.5f);
-        internal Vector2 _anchoredPosition;
-        internal Vector2 _sizeDelta = new Vector2(100f, 100f);
-
         private bool IsRoot => !(_parent is RectTransform);
 
         internal override Transform SpaceParent => IsRoot ? null : _parent;
 
-        public Vector2 anchorMin { get => _anchorMin; set => _anchorMin = value; }
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
 
-        public Vector2 anchorMax { get => _anchorMax; set => _anchorMax = value; }
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
 
-        public Vector2 pivot { get => _pivot; set => _pivot = value; }
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
-        public Vector2 anchoredPosition { get => _anchoredPosition; set => _anchoredPosition = value; }
+        public Vector2 anchoredPosition { get; set; }
 
-        public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
         /// <summary>The rectangle in local space (origin at the pivot).</summary>
         public Rect rect
@@ -192,8 +182,8 @@ namespace UnityEngine
             get
             {
                 var size = IsRoot ? new Vector2(Screen.width, Screen.height)
-                    : Vector2.Scale(((RectTransform)_parent).rect.size, _anchorMax - _anchorMin) + _sizeDelta;
-                return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
+                    : Vector2.Scale(((RectTransform)_parent).rect.size, anchorMax - anchorMin) + sizeDelta;
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
 
@@ -201,12 +191,12 @@ namespace UnityEngine
         {
             get
             {
-                var p = IsRoot ? new Vector2(_pivot.x * Screen.width, _pivot.y * Screen.height) : AnchorReference() + _anchoredPosition;
+                var p = IsRoot ? new Vector2(pivot.x * Screen.width, pivot.y * Screen.height) : AnchorReference() + anchoredPosition;
                 return new Vector3(p.x, p.y, _localPosition.z);
             }
             set
             {
-                if (!IsRoot) _anchoredPosition = new Vector2(value.x, value.y) - AnchorReference();
+                if (!IsRoot) anchoredPosition = new Vector2(value.x, value.y) - AnchorReference();
                 _localPosition.z = value.z;
             }
         }
@@ -215,16 +205,14 @@ namespace UnityEngine
         private Vector2 AnchorReference()
         {
             var pr = ((RectTransform)_parent).rect;
-            return pr.min + Vector2.Scale(pr.size, _anchorMin + Vector2.Scale(_anchorMax - _anchorMin, _pivot));
+            return pr.min + Vector2.Scale(pr.size, anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot));
         }
     }
 
-    /// <summary>Screen hit tests for RectTransforms (world space of root canvases is screen pixels).</summary>
+    /// <summary>Screen hit tests for RectTransforms (world space of root canvases is screen pixels; the only canvases are
+    /// screen-space overlays, whose camera is null).</summary>
     public static class RectTransformUtility
     {
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
-            RectangleContainsScreenPoint(rect, screenPoint, null);
-
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
             ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
 
@@ -232,19 +220,7 @@ namespace UnityEngine
         {
             localPoint = Vector2.zero;
             if (rect == null) return false;
-            Vector3 world;
-            if (cam == null) world = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
-            else
-            {
-                var ray = cam.ScreenPointToRay(screenPoint);
-                var normal = rect.rotation * Vector3.back;
-                float denom = Vector3.Dot(ray.direction, normal);
-                if (Math.Abs(denom) < 1e-6f) return false;
-                float enter = Vector3.Dot(rect.position - ray.origin, normal) / denom;
-                if (enter <= 0f) return false;
-                world = ray.GetPoint(enter);
-            }
-            var p = rect.InverseTransformPoint(world);
+            var p = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
             localPoint = new Vector2(p.x, p.y);
             return true;
         }

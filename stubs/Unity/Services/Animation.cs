@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Int = 3, Trigger = 9 }
 
     /// <summary>A parameter the animator's controller declares.</summary>
     [Serializable]
@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public string name;
         public AnimatorControllerParameterType type;
-        public int defaultInt;
     }
 
     /// <summary>The state an animator layer is in.</summary>
@@ -28,7 +27,7 @@ namespace UnityEngine
 
         public float normalizedTime { get; }
 
-        public bool IsName(string name) => name == _name || name == "Base Layer." + _name;
+        public bool IsName(string name) => name == _name;
     }
 
     /// <summary>
@@ -38,9 +37,7 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         [SerializeField] private AnimatorControllerParameter[] _parameters = new AnimatorControllerParameter[0];
-        [SerializeField] private bool _applyRootMotion;
-        [NonSerialized] private readonly Dictionary<string, float> _values = new Dictionary<string, float>();
-        [NonSerialized] private float _speed = 1f;
+        [NonSerialized] private readonly Dictionary<string, int> _values = new Dictionary<string, int>();
         [NonSerialized] private string _state = "";
         [NonSerialized] private float _normalizedTime;
 
@@ -51,25 +48,23 @@ namespace UnityEngine
             set { _parameters = value ?? new AnimatorControllerParameter[0]; _values.Clear(); }
         }
 
-        public bool applyRootMotion { get => _applyRootMotion; set => _applyRootMotion = value; }
+        public bool applyRootMotion { get; set; }
 
-        public float speed { get => _speed; set => _speed = value; }
+        [field: NonSerialized] public float speed { get; set; } = 1f;
 
         public void SetInteger(string name, int value) => Set(name, value, AnimatorControllerParameterType.Int);
 
-        public int GetInteger(string name) => (int)Get(name);
-
-        public bool GetBool(string name) => Get(name) != 0;
+        public int GetInteger(string name) => Array.Exists(_parameters, p => p != null && p.name == name) && _values.TryGetValue(name, out var value) ? value : 0;
 
         public void SetTrigger(string name) => Set(name, 1, AnimatorControllerParameterType.Trigger);
 
         public void ResetTrigger(string name) => Set(name, 0, AnimatorControllerParameterType.Trigger);
 
-        /// <summary>Enters the state at the normalized time (negative infinity keeps the current time).</summary>
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        /// <summary>Enters the state at the normalized time.</summary>
+        public void Play(string stateName, int layer, float normalizedTime)
         {
-            if (_state != stateName || !float.IsNegativeInfinity(normalizedTime)) _normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0 : normalizedTime;
             _state = stateName;
+            _normalizedTime = normalizedTime;
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo(_state, _normalizedTime);
@@ -87,25 +82,9 @@ namespace UnityEngine
             _normalizedTime = 0;
         }
 
-        private AnimatorControllerParameter Find(string name)
+        private void Set(string name, int value, AnimatorControllerParameterType type)
         {
-            foreach (var p in _parameters)
-                if (p != null && p.name == name) return p;
-            return null;
-        }
-
-        private void Set(string name, float value, AnimatorControllerParameterType type)
-        {
-            var p = Find(name);
-            if (p != null && p.type == type) _values[name] = value;
-        }
-
-        private float Get(string name)
-        {
-            var p = Find(name);
-            if (p == null) return 0;
-            if (_values.TryGetValue(name, out var value)) return value;
-            return p.type == AnimatorControllerParameterType.Int ? p.defaultInt : 0;
+            if (Array.Exists(_parameters, p => p != null && p.name == name && p.type == type)) _values[name] = value;
         }
     }
 }

@@ -16,13 +16,9 @@ namespace UnityEngine
     /// <summary>A text file asset.</summary>
     public class TextAsset : Object
     {
-        [SerializeField] private string _text = "";
+        public TextAsset(string text) { this.text = text ?? ""; }
 
-        public TextAsset() { }
-
-        public TextAsset(string text) { _text = text ?? ""; }
-
-        public string text => _text;
+        public string text { get; }
     }
 
     /// <summary>The quality levels (the engine's six default ones) and the current level.</summary>
@@ -42,7 +38,7 @@ namespace UnityEngine
         public static int GetQualityLevel() => _level;
 
         /// <summary>Sets the level; an index out of range is ignored.</summary>
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true)
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges)
         {
             if (index >= 0 && index < _names.Length) _level = index;
         }
@@ -54,9 +50,7 @@ namespace UnityEngine.U2D
     /// <summary>A set of sprites by name; GetSprite returns a new copy each call, as in the engine.</summary>
     public class SpriteAtlas : Object
     {
-        [SerializeField] private Sprite[] _sprites = new Sprite[0];
-
-        private SpriteAtlas() { }
+        private readonly Sprite[] _sprites;
 
         /// <summary>Stand-in only: an atlas holding the given sprites (the asset loader makes it from a .spriteatlas file).</summary>
         public SpriteAtlas(string name, Sprite[] sprites)
@@ -87,27 +81,20 @@ namespace UnityEngine.U2D
         /// <summary>Raised when a sprite needs an atlas that is not loaded: (atlas name, callback taking the atlas).</summary>
         public static event Action<string, Action<SpriteAtlas>> atlasRequested;
 
-        /// <summary>Stand-in only: the engine asking for an atlas by name; false when nobody listens.</summary>
-        public static bool RequestAtlas(string atlasName, Action<SpriteAtlas> callback)
-        {
-            var handlers = atlasRequested;
-            if (handlers == null) return false;
-            handlers(atlasName, callback);
-            return true;
-        }
-
         /// <summary>Gives a late-bound sprite's copy from its atlas: at once when bound, else when a listener delivers the atlas.</summary>
         internal static void Bind(Sprite late, Action<Sprite> assign)
         {
             if (_bound.TryGetValue(late._lateAtlas, out var atlas) && atlas != null)
                 assign(atlas.GetSprite(late.name));
-            else if (!RequestAtlas(late._lateAtlas, delivered =>
+            else if (atlasRequested == null)
+                Debug.LogWarning("SpriteAtlasManager.atlasRequested wasn't listened to while " + late.name + " requested " + late._lateAtlas + ".");
+            else
+                atlasRequested(late._lateAtlas, delivered =>
                 {
                     if (delivered == null) return;
                     _bound[late._lateAtlas] = delivered;
                     assign(delivered.GetSprite(late.name));
-                }))
-                Debug.LogWarning("SpriteAtlasManager.atlasRequested wasn't listened to while " + late.name + " requested " + late._lateAtlas + ".");
+                });
         }
     }
 }

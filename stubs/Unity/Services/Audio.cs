@@ -8,33 +8,25 @@ namespace UnityEngine
     {
     }
 
-    /// <summary>Base of the audio components; a script base here so that playOnAwake sees OnEnable.</summary>
-    public abstract class AudioBehaviour : MonoBehaviour
-    {
-    }
-
     /// <summary>
     /// Keeps what the scripts set and read: isPlaying is true after Play until Stop or Pause (there
-    /// is no clock, so a clip never ends by itself); playOnAwake plays on each enable.
+    /// is no clock, so a clip never ends by itself); playOnAwake plays on each enable. A script
+    /// here so that playOnAwake sees OnEnable.
     /// </summary>
-    public class AudioSource : AudioBehaviour
+    public class AudioSource : MonoBehaviour
     {
-        [SerializeField] private AudioClip _clip;
-        [SerializeField] private bool _loop;
-        [SerializeField] private bool _playOnAwake = true;
         [SerializeField] private float _volume = 1f;
-        [SerializeField] private float _pitch = 1f;
         [NonSerialized] private bool _playing, _paused;
 
-        public AudioClip clip { get => _clip; set => _clip = value; }
+        public AudioClip clip { get; set; }
 
-        public bool loop { get => _loop; set => _loop = value; }
+        public bool loop { get; set; }
 
-        public bool playOnAwake { get => _playOnAwake; set => _playOnAwake = value; }
+        public bool playOnAwake { get; set; } = true;
 
         public float volume { get => _volume; set => _volume = Mathf.Clamp01(value); }
 
-        public float pitch { get => _pitch; set => _pitch = value; }
+        public float pitch { get; set; } = 1f;
 
         public bool isPlaying => _playing && !_paused;
 
@@ -46,7 +38,7 @@ namespace UnityEngine
 
         private void OnEnable()
         {
-            if (_playOnAwake) Play();
+            if (playOnAwake) Play();
         }
 
         private void OnDisable() => Stop();
@@ -55,7 +47,7 @@ namespace UnityEngine
         public void Play()
         {
             _paused = false;
-            _playing = _clip != null && isActiveAndEnabled;
+            _playing = clip != null && isActiveAndEnabled;
         }
 
         public void PlayOneShot(AudioClip clip)
@@ -75,8 +67,8 @@ namespace UnityEngine
         public void UnPause() => _paused = false;
     }
 
-    /// <summary>The listener; its static volume scales every sound.</summary>
-    public class AudioListener : Behaviour
+    /// <summary>The listener's static volume, which scales every sound.</summary>
+    public static class AudioListener
     {
         private static float _volume = 1f;
 

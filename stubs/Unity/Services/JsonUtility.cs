@@ -25,27 +25,19 @@ namespace UnityEngine
         private const int MaxDepth = 10;
         private static readonly ConcurrentDictionary<Type, FieldInfo[]> _fields = new ConcurrentDictionary<Type, FieldInfo[]>();
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
-        public static string ToJson(object obj, bool prettyPrint)
+        public static string ToJson(object obj)
         {
             if (obj == null) return "";
             var text = new StringWriter(CultureInfo.InvariantCulture);
-            using (var writer = new JsonTextWriter(text) { Formatting = prettyPrint ? Formatting.Indented : Formatting.None, Indentation = 4 })
+            using (var writer = new JsonTextWriter(text))
                 WriteObject(writer, obj, obj.GetType(), 0);
             return text.ToString();
         }
 
         public static T FromJson<T>(string json)
         {
-            var result = FromJson(json, typeof(T));
-            return result == null ? default : (T)result;
-        }
-
-        public static object FromJson(string json, Type type)
-        {
-            if (type == null) throw new ArgumentNullException(nameof(type));
-            if (string.IsNullOrEmpty(json)) return null;
+            var type = typeof(T);
+            if (string.IsNullOrEmpty(json)) return default;
             if (typeof(Object).IsAssignableFrom(type) || type.IsAbstract)
                 throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
             JToken token;
@@ -54,7 +46,7 @@ namespace UnityEngine
             if (!(token is JObject obj)) throw new ArgumentException("JSON must represent an object type.");
             var result = Create(type);
             Populate(obj, result, type);
-            return result;
+            return (T)result;
         }
 
         /// <summary>Parses one JSON value (strings stay strings, never dates); text after it throws.</summary>
@@ -86,8 +78,6 @@ namespace UnityEngine
             if (type == typeof(string)) writer.WriteValue((string)value ?? "");
             else if (type == typeof(bool)) writer.WriteValue((bool)value);
             else if (type == typeof(float)) writer.WriteValue((float)value);
-            else if (type == typeof(double)) writer.WriteValue((double)value);
-            else if (type == typeof(ulong)) writer.WriteValue((ulong)value);
             else if (type.IsPrimitive || type.IsEnum) writer.WriteValue(Convert.ToInt64(value, CultureInfo.InvariantCulture));
             else if (type.IsArray || IsList(type))
             {
@@ -164,7 +154,7 @@ namespace UnityEngine
             {
                 var own = new List<FieldInfo>();
                 foreach (var f in level.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && !f.IsInitOnly && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && IsSerializable(f.FieldType))
+                    if (!f.IsDefined(typeof(NonSerializedAttribute), false) && !f.IsInitOnly && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && IsSerializable(f.FieldType))
                         own.Add(f);
                 result.InsertRange(0, own);
             }
@@ -186,7 +176,7 @@ namespace UnityEngine
             && !typeof(Object).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type)
             && (type.IsDefined(typeof(SerializableAttribute), false) || type.IsValueType && type.Namespace == "UnityEngine");
 
-        private static bool IsList(Type type) => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
+        internal static bool IsList(Type type) => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
 
         private static Type ElementOrSelf(Type type) => type.IsArray ? type.GetElementType() : IsList(type) ? type.GetGenericArguments()[0] : type;
 

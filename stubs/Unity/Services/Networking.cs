@@ -63,7 +63,7 @@ namespace UnityEngine.Networking
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
 
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         private static readonly Lazy<HttpClient> _client = new Lazy<HttpClient>(() => new HttpClient(StandInNetwork.CreateHandler()) { Timeout = Timeout.InfiniteTimeSpan });
         private readonly Dictionary<string, string> _headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -76,16 +76,16 @@ namespace UnityEngine.Networking
             this.method = method;
         }
 
-        public string url { get; set; }
+        public string url { get; }
 
-        public string method { get; set; }
+        public string method { get; }
 
         /// <summary>Seconds before the request is given up; 0 waits for ever.</summary>
         public int timeout { get; set; }
 
-        public UploadHandler uploadHandler { get; set; }
+        public UploadHandlerRaw uploadHandler { get; set; }
 
-        public DownloadHandler downloadHandler { get; set; }
+        public DownloadHandlerBuffer downloadHandler { get; set; }
 
         public bool isDone => _done;
 
@@ -95,15 +95,10 @@ namespace UnityEngine.Networking
 
         public string error { get; private set; }
 
-        public void SetRequestHeader(string name, string value)
-        {
-            if (_cancel != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its request headers cannot be changed");
-            _headers[name] = value;
-        }
+        public void SetRequestHeader(string name, string value) => _headers[name] = value;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (_cancel != null) throw new InvalidOperationException("UnityWebRequest has already been sent. You cannot send it again.");
             _cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
             HttpRequestMessage message;
             try { message = BuildMessage(); }
@@ -123,7 +118,7 @@ namespace UnityEngine.Networking
             if (uploadHandler != null)
             {
                 message.Content = new ByteArrayContent(uploadHandler.data ?? Array.Empty<byte>());
-                message.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType);
+                message.Content.Headers.TryAddWithoutValidation("Content-Type", "application/octet-stream");
             }
             foreach (var pair in _headers)
             {
@@ -190,42 +185,29 @@ namespace UnityEngine.Networking
     /// <summary>The operation SendWebRequest returns; a coroutine yielding it waits for the request.</summary>
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
+        private readonly UnityWebRequest _request;
 
-        public UnityWebRequest webRequest { get; }
+        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { _request = request; }
 
-        public override bool isDone => webRequest.isDone;
+        public override bool isDone => _request.isDone;
     }
 
-    /// <summary>Supplies a request body.</summary>
-    public abstract class UploadHandler
-    {
-        public byte[] data { get; protected set; }
-
-        public string contentType { get; set; } = "application/octet-stream";
-    }
-
-    /// <summary>Sends the given bytes as the body.</summary>
-    public sealed class UploadHandlerRaw : UploadHandler
+    /// <summary>Sends the given bytes as the body (as application/octet-stream unless a Content-Type header is set).</summary>
+    public sealed class UploadHandlerRaw
     {
         public UploadHandlerRaw(byte[] data) { this.data = data; }
+
+        public byte[] data { get; }
     }
 
-    /// <summary>Receives a response body (also on an error status).</summary>
-    public abstract class DownloadHandler
+    /// <summary>Keeps a response body (also on an error status) in memory.</summary>
+    public sealed class DownloadHandlerBuffer
     {
         private volatile byte[] _data;
-
-        public byte[] data => _data;
 
         /// <summary>The body as UTF-8 text ("" before anything arrived).</summary>
         public string text => _data == null ? "" : Encoding.UTF8.GetString(_data);
 
         internal void Receive(byte[] body) => _data = body;
-    }
-
-    /// <summary>Keeps the body in memory.</summary>
-    public sealed class DownloadHandlerBuffer : DownloadHandler
-    {
     }
 }

@@ -21,13 +21,9 @@ namespace UnityEngine
 
         public static int GetInt(string key, int defaultValue = 0) => Get(key, JTokenType.Integer, defaultValue);
 
-        public static float GetFloat(string key, float defaultValue = 0f) => Get(key, JTokenType.Float, defaultValue);
-
         public static void SetString(string key, string value) => Set(key, new JValue(value ?? ""));
 
         public static void SetInt(string key, int value) => Set(key, new JValue(value));
-
-        public static void SetFloat(string key, float value) => Set(key, new JValue((double)value));
 
         public static bool HasKey(string key)
         {
@@ -39,15 +35,6 @@ namespace UnityEngine
             lock (_lock)
             {
                 Values().Remove(key);
-                Write();
-            }
-        }
-
-        public static void DeleteAll()
-        {
-            lock (_lock)
-            {
-                Values().RemoveAll();
                 Write();
             }
         }

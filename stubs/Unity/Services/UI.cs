@@ -1,92 +1,55 @@
-// Stand-in for the Unity engine: UnityEngine.UI (Graphic, Image, RawImage, Selectable, Button, ScrollRect).
+// Stand-in for the Unity engine: UnityEngine.UI (Graphic, Image, RawImage, Button, ScrollRect).
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.U2D;
 
 namespace UnityEngine.UI
 {
     /// <summary>Base of the drawn UI elements: a color and a material.</summary>
-    public abstract class Graphic : UIBehaviour
+    public abstract class Graphic : MonoBehaviour
     {
-        [SerializeField] private Color _color = Color.white;
-        [SerializeField] private Material _material;
+        public Color color { get; set; } = Color.white;
 
-        public virtual Color color { get => _color; set => _color = value; }
-
-        public virtual Material material { get => _material; set => _material = value; }
-    }
-
-    /// <summary>A graphic that a mask can clip.</summary>
-    public abstract class MaskableGraphic : Graphic
-    {
+        public Material material { get; set; }
     }
 
     /// <summary>Shows a sprite.</summary>
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
-        [SerializeField] private Sprite _sprite;
-
-        public Sprite sprite { get => _sprite; set => _sprite = value; }
+        public Sprite sprite { get; set; }
 
         /// <summary>A sprite of an atlas that is not bound shows nothing until SpriteAtlasManager delivers the atlas.</summary>
         private void Awake()
         {
-            var late = _sprite;
+            var late = sprite;
             if (late == null || late._lateAtlas == null) return;
-            _sprite = null;
-            SpriteAtlasManager.Bind(late, bound => { if (this != null && _sprite == null) _sprite = bound; });
+            sprite = null;
+            SpriteAtlasManager.Bind(late, bound => { if (this != null && sprite == null) sprite = bound; });
         }
     }
 
     /// <summary>Shows a texture.</summary>
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
-        [SerializeField] private Texture _texture;
-
-        public Texture texture { get => _texture; set => _texture = value; }
+        public RenderTexture texture { get; set; }
     }
 
-    /// <summary>Base of the controls a player can use while interactable.</summary>
-    public class Selectable : UIBehaviour
+    /// <summary>A clickable button: onClick (runtime listeners only, so a copy starts with none) and interactable.</summary>
+    public class Button : MonoBehaviour
     {
-        [SerializeField] private bool _interactable = true;
+        public bool interactable { get; set; } = true;
 
-        public bool interactable { get => _interactable; set => _interactable = value; }
-
-        public virtual bool IsInteractable() => _interactable;
-    }
-
-    /// <summary>A clickable button; a click invokes onClick when the button is active and interactable.</summary>
-    public class Button : Selectable, IPointerClickHandler
-    {
-        /// <summary>The click event (runtime listeners only, so a copy starts with none).</summary>
-        public class ButtonClickedEvent : UnityEvent
-        {
-        }
-
-        private readonly ButtonClickedEvent _onClick = new ButtonClickedEvent();
-
-        public ButtonClickedEvent onClick => _onClick;
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
-            _onClick.Invoke();
-        }
+        public UnityEvent onClick { get; } = new UnityEvent();
     }
 
     /// <summary>A scrolled view over a content rectangle.</summary>
-    public class ScrollRect : UIBehaviour
+    public class ScrollRect : MonoBehaviour
     {
-        [SerializeField] private RectTransform _content;
-        [SerializeField] private float _verticalNormalizedPosition = 1f;
-        [System.NonSerialized] private Vector2 _velocity;
-
-        public RectTransform content { get => _content; set => _content = value; }
+        public RectTransform content { get; set; }
 
         /// <summary>Vertical scroll position, 0 bottom to 1 top.</summary>
-        public float verticalNormalizedPosition { get => _verticalNormalizedPosition; set => _verticalNormalizedPosition = value; }
+        public float verticalNormalizedPosition { get; set; } = 1f;
 
-        public void StopMovement() => _velocity = Vector2.zero;
+        /// <summary>Nothing scrolls by itself here, so there is no motion to stop.</summary>
+        public void StopMovement() { }
     }
 }
