@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using HotUpdate.Gameplay;
 using HotUpdate.UI;
@@ -191,6 +192,12 @@ namespace HotUpdate.Tests
             Assert.Equal(("关闭", "关闭", "精细"), (Text("Txt_ToggleMusic"), Text("Txt_ToggleSfx"), Text("Txt_CycleQuality")));
             // The code keeps account deletion closed: its button is never interactable.
             Assert.Contains("[Btn_DeleteAccount] (disabled)", Screen);
+            // The 30 s resync refreshes the open Settings page, which keeps both closed.
+            var poll = typeof(PrototypeFlow).GetField("_recoveryPoll", BindingFlags.Instance | BindingFlags.NonPublic);
+            poll.SetValue(Flow, 30f);
+            WaitFor(() => (float)poll.GetValue(Flow) < 30 && !Flow.IsBusy);
+            Assert.Contains("[Btn_DeleteAccount] (disabled)", Screen);
+            Assert.Contains("[Btn_ToggleVibrate] (disabled)", Screen);
             var logins = Log.Count(l => l.StartsWith("[GameNet] authed pid=" + pid + " user="));
             Click("Btn_Relogin");
             WaitText("Txt_Title", "重新登录");

@@ -207,6 +207,7 @@ namespace HotUpdate.Gameplay
                 case "UI_PrototypeRank": RefreshRank(); break;
                 case "UI_PrototypeFriends": RefreshFriends(); break;
                 case "UI_PrototypeFishing": RefreshFishing(); break;
+                case "UI_PrototypeSettings": RefreshSettings(); break;
             }
         }
 
