@@ -66,6 +66,16 @@ namespace HotUpdate
             _instance.transform.position = new Vector3(0, y, 0);
             DontDestroyOnLoad(_instance);
 
+            // The camera takes its pose first, so the billboard below faces where it ends up.
+            if (Camera.main != null)
+            {
+                var cam = Camera.main;
+                cam.transform.position = new Vector3(0, 1.2f, -2.2f);
+                cam.transform.rotation = Quaternion.Euler(8f, 0f, 0f);
+                cam.fieldOfView = 50;
+                cam.backgroundColor = new Color(0.45f, 0.62f, 0.78f);
+            }
+
             var bb = _instance.transform.Find("Billboard");
             if (bb != null && Camera.main != null)
             {
@@ -75,15 +85,6 @@ namespace HotUpdate
                 Vector3 toCam = Camera.main.transform.position - bb.position; toCam.y = 0;
                 if (toCam.sqrMagnitude > 0.001f)
                     bb.rotation = Quaternion.LookRotation(-toCam.normalized);
-            }
-
-            if (Camera.main != null)
-            {
-                var cam = Camera.main;
-                cam.transform.position = new Vector3(0, 1.2f, -2.2f);
-                cam.transform.rotation = Quaternion.Euler(8f, 0f, 0f);
-                cam.fieldOfView = 50;
-                cam.backgroundColor = new Color(0.45f, 0.62f, 0.78f);
             }
 
             Debug.Log("[CharacterSpawner] spawned ok res=" + _ctx?.ResVersion);

@@ -99,8 +99,8 @@ namespace HotUpdate.Tests
             var first = Assert.Single(Spawned());
             Assert.Equal(0.5f, first.transform.position.y, 4);
             var bb = first.transform.Find("Billboard");
-            // The camera stood at (4, 3, 3) and the billboard at (0, 1.5, 0): it turns away from the camera about the vertical only.
-            Assert.True((bb.forward - new Vector3(-0.8f, 0, -0.6f)).magnitude < 1e-4f, "billboard forward " + bb.forward);
+            // The camera moved from (4, 3, 3) to its pose (0, 1.2, -2.2) first; the billboard at (0, 1.5, 0) turns away from it about the vertical only.
+            Assert.True((bb.forward - new Vector3(0, 0, 1)).magnitude < 1e-4f, "billboard forward " + bb.forward);
             Assert.True((bb.up - Vector3.up).magnitude < 1e-4f);
             Assert.True((cam.transform.position - new Vector3(0, 1.2f, -2.2f)).magnitude < 1e-4f);
             Assert.Equal(50f, cam.GetComponent<Camera>().fieldOfView);

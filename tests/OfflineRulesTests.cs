@@ -112,6 +112,9 @@ namespace HotUpdate.Tests
             Assert.Equal(1, game.Capture(out _));
             Assert.Equal(new[] { 1, 1, 1 }, game.State.stages);
             Assert.Equal((40, 20, 0), (game.State.shards[0], game.State.shards[1], game.State.tickets));
+            // A later schema's save has more slots than the Pets table: with all three owned, a capture gives shards.
+            var later = Seed(s => { s.schema = 3; s.clearedStages = new int[5]; s.stages = new[] { 1, 1, 1, 0, 0 }; s.shards = new int[5]; s.tickets = 1; s.shots = 4; });
+            Assert.Equal((1, 20), (later.Capture(out _), later.State.shards[1]));
             Assert.True(game.Deploy(2, 1, out _));
             Assert.Equal(new[] { 0, 2, -1, -1, -1, -1 }, game.State.formation);
             Assert.False(game.Deploy(0, 2, out reason));

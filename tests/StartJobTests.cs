@@ -40,6 +40,8 @@ namespace HotUpdate.Tests
             Assert.Contains(Seen, s => s.Contains("Txt_Status: 登录成功，正在连接…") && s.Contains("Txt_Pid: pid=" + pid));
             Assert.False(Node("Panel_Reconnect").activeSelf);
             Assert.Equal("guest_" + PlayerPrefs.GetString("aigame.device_id"), Me.Username);
+            // The password can't be told from the username.
+            Assert.Null(Server.Logic.Login(Me.Username, "pw_" + PlayerPrefs.GetString("aigame.device_id"), out _));
             Restart();
             Assert.Equal("pid=" + pid, Text("Txt_Pid"));
         }
@@ -119,8 +121,13 @@ namespace HotUpdate.Tests
         [Fact]
         public void J6_CampGuideWalksAndTalksWithoutRepeating()
         {
-            Home();
+            Start();
+            WaitFor(() => Find<HomeExplorerPresenter>() != null);
             var presenter = Find<HomeExplorerPresenter>();
+            // Hidden while its boot loads the guide, then shown again: the guide still boots.
+            Assert.False(presenter.Ready);
+            presenter.gameObject.SetActive(false);
+            presenter.gameObject.SetActive(true);
             WaitFor(() => presenter.Ready);
             var guide = Find<ExplorerPuppet>().transform;
             var animator = guide.GetComponent<Animator>();
@@ -232,6 +239,10 @@ namespace HotUpdate.Tests
             Assert.Equal(new[] { "cancel", "cancel", "ok" }, calls);
             dialog.RestoreState(dialog.CaptureState());
             Assert.Null(Host.Console.Dialog());
+            // A callback that shows a follow-up on the same dialog keeps it shown.
+            dialog.Show("标题三", "内容三", () => dialog.RestoreState(saved));
+            Click("Btn_Ok");
+            Assert.Equal("标题一", Host.Console.Dialog() != null ? Text("Txt_Title") : null);
 
             GameObject a = null, b = null, missing = null;
             bool missingDone = false;

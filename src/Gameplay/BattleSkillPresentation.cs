@@ -156,9 +156,11 @@ namespace HotUpdate.Gameplay
 
         private void EndCharge(int cast)
         {
-            if (_charges.TryGetValue(cast, out var charge)) { Stop(charge.lease); _charges.Remove(cast); }
-            // Only this cast's voices still holding clip 0 are cut. Its other sounds play out.
-            for (var i = 0; i < _voices.Length; i++) if (_voiceCasts[i] == cast && _voices[i].clip == _clips[0]) _voices[i].Stop();
+            AudioClip clip = null;
+            if (_charges.TryGetValue(cast, out var charge)) { Stop(charge.lease); _charges.Remove(cast); var sound = _profiles[charge.owner].chargeSound; if (sound >= 0) clip = _clips[sound]; }
+            // Only this cast's voices still holding its owner's charge clip are cut. Its other
+            // sounds play out.
+            for (var i = 0; i < _voices.Length; i++) if (clip != null && _voiceCasts[i] == cast && _voices[i].clip == clip) _voices[i].Stop();
         }
 
         private static Color Element(int element)

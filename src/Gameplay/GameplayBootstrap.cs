@@ -188,9 +188,11 @@ namespace HotUpdate.Gameplay
         private void WireNet()
         {
             if (_net == null) return;
-            _net.OnStatus += s => _hud?.SetStatus(FriendlyStatus(s));
+            // Once locked, status changes leave the maintenance status alone.
+            _net.OnStatus += s => { if (!_maintenanceLock) _hud?.SetStatus(FriendlyStatus(s)); };
             _net.OnLoginFailed += error =>
             {
+                if (_maintenanceLock) return;
                 _reconnectMessage = "登录服务暂不可用，请重试。";
                 _hud?.ShowReconnect(true, _reconnectMessage);
             };

@@ -309,7 +309,7 @@ namespace HotUpdate.Gameplay
                 for (int i = 0; i < 3; i++)
                 {
                     ChestConfig chest = c.rewards.chests[i];
-                    if (chest == null || chest.id != i || string.IsNullOrEmpty(chest.name) || !ValidChestReward(chest.contents)) return false;
+                    if (chest == null || chest.id != i || string.IsNullOrEmpty(chest.name) || !ValidChestReward(chest.contents, c.pets.Length)) return false;
                     if (chest.kind == "fixed")
                     {
                         if (chest.choices != null && chest.choices.Length > 0) return false;
@@ -319,7 +319,7 @@ namespace HotUpdate.Gameplay
                         // A choice chest offers between 2 and pets.Length options.
                         if (chest.choices == null || chest.choices.Length < 2 || chest.choices.Length > c.pets.Length) return false;
                         foreach (ChestChoice choice in chest.choices)
-                            if (choice == null || string.IsNullOrEmpty(choice.name) || !ValidChestReward(choice.reward)) return false;
+                            if (choice == null || string.IsNullOrEmpty(choice.name) || !ValidChestReward(choice.reward, c.pets.Length)) return false;
                     }
                     else return false;
                 }
@@ -430,13 +430,14 @@ namespace HotUpdate.Gameplay
         public float Growth(PrototypeSave save, int pet) { return (1f + economy.levelGrowth * (save.level - 1)) * (save.stages[pet] == 2 ? economy.evolveGrowth : 1f); }
         private static bool ValidReward(StageReward r) { return r != null && r.coins >= 0 && r.coins <= 10000 && r.candy >= 0 && r.candy <= 10000 && r.balls >= 0 && r.balls <= 10000; }
         /// <summary>
-        /// Shards and their target pet go together: with no shards, shardsPet must stay -1.
+        /// Shards and their target pet go together: with no shards, shardsPet must stay -1, and
+        /// with shards it must be one of the configured pets.
         /// </summary>
-        private static bool ValidChestReward(ChestReward r)
+        private static bool ValidChestReward(ChestReward r, int pets)
         {
             return r != null && r.coins >= 0 && r.coins <= 10000 && r.candy >= 0 && r.candy <= 10000 &&
                    r.balls >= 0 && r.balls <= 10000 && r.tickets >= 0 && r.tickets <= 10000 &&
-                   r.shards >= 0 && r.shards <= 10000 && (r.shards == 0 ? r.shardsPet == -1 : r.shardsPet >= 0);
+                   r.shards >= 0 && r.shards <= 10000 && (r.shards == 0 ? r.shardsPet == -1 : r.shardsPet >= 0 && r.shardsPet < pets);
         }
         /// <summary>
         /// Neutral (0) on either side skips the cycle, so the multiplier stays 1.

@@ -314,7 +314,8 @@ namespace HotUpdate.Gameplay
         {
             reason = null;
             if (State.tickets < 1) { reason = "捕捉券不足：首次发射赠送一张，此后每十次发射获得一张。"; return -1; }
-            int owned = Array.FindIndex(State.stages, p => p == 0);
+            // Only the Pets table's slots are searched, as later schemas' saves hold more slots.
+            int owned = Array.FindIndex(State.stages, 0, Pets.Length, p => p == 0);
             // Once every slot is owned, shots % 3 picks the pet, and the capture adds 20 shards
             // instead of a new pet.
             int pet = owned >= 0 ? owned : State.shots % Pets.Length;

@@ -29,6 +29,9 @@ namespace HotUpdate.Net
             // Ignored during maintenance or while auth is running. _started is reset because
             // StartGuestSession returns early while it is set.
             if (_maintenance || _authenticating) return;
+            // A ConnectWs still waiting on the old socket is stopped with it, as it would read the
+            // null Socket.
+            StopAllCoroutines();
             Socket?.Dispose();
             Socket = null;
             Session = null;
@@ -124,10 +127,10 @@ namespace HotUpdate.Net
             SetStatus("auth…");
 
             var deviceId = DeviceId.GetOrCreate();
-            // Credentials are derived from the persisted device id, so a device always maps to the
-            // same guest account.
+            // The username comes from the persisted device id and the password from the secret kept
+            // beside it, so a device always maps to the same guest account.
             var username = "guest_" + deviceId;
-            var password = "pw_" + deviceId;
+            var password = DeviceId.Password(deviceId);
 
             AuthResponse auth = null;
             string err = null;

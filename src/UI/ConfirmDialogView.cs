@@ -65,11 +65,12 @@ namespace HotUpdate.UI
                 _okPosition = _okRect.anchoredPosition;
             }
             _messageScroll = GetComponentInChildren<ScrollRect>(true);
-            // The callback runs before Hide. The close button counts as cancel. The lambdas read
-            // the fields at click time, so the latest Show's callbacks fire.
-            Wire(_ok, () => { _onOk?.Invoke(); Hide(); });
-            Wire(_cancel, () => { _onCancel?.Invoke(); Hide(); });
-            Wire(_close, () => { _onCancel?.Invoke(); Hide(); });
+            // Hide runs before the callback, so a callback may show or restore the dialog again.
+            // The close button counts as cancel. The lambdas read the fields at click time, so the
+            // latest Show's callbacks fire.
+            Wire(_ok, () => { Hide(); _onOk?.Invoke(); });
+            Wire(_cancel, () => { Hide(); _onCancel?.Invoke(); });
+            Wire(_close, () => { Hide(); _onCancel?.Invoke(); });
         }
 
         public void Show(string title, string message, Action onOk = null, Action onCancel = null, bool showCancel = false)

@@ -58,6 +58,10 @@ namespace HotUpdate.UI
 
         void OnDisable()
         {
+            // Deactivation stops the boot coroutine without running its finally, so the boot is
+            // stopped and its flag cleared here alike; the next enable boots again.
+            StopAllCoroutines();
+            _booting = false;
             // Turns the camera off so nothing renders into the texture while hidden.
             if (_camera != null) _camera.enabled = false;
             if (_stage != null) _stage.SetActive(false);
@@ -103,6 +107,8 @@ namespace HotUpdate.UI
 
             yield return null;
             GameObject prefab = null;
+            // A loader left by an earlier boot that was stopped or failed is released first.
+            _loader?.Dispose();
             _loader = new UiPrefabLoader(null, "Assets/Bundles/Characters/Human/CampGuideStudio");
             yield return _loader.LoadAsync("CampGuideStudio_Rigged", g => prefab = g);
             // Stops if the load failed, a stage already exists, or the presenter was disabled
