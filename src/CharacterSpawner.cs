@@ -76,15 +76,15 @@ namespace HotUpdate
                 cam.backgroundColor = new Color(0.45f, 0.62f, 0.78f);
             }
 
-            var bb = _instance.transform.Find("Billboard");
-            if (bb != null && Camera.main != null)
+            var billboard = _instance.transform.Find("Billboard");
+            if (billboard != null && Camera.main != null)
             {
                 // The direction is flattened so the billboard only turns about the vertical axis.
                 // It is skipped when the camera is almost straight above, where the flattened
                 // vector is near zero and LookRotation has no direction.
-                Vector3 toCam = Camera.main.transform.position - bb.position; toCam.y = 0;
+                Vector3 toCam = Camera.main.transform.position - billboard.position; toCam.y = 0;
                 if (toCam.sqrMagnitude > 0.001f)
-                    bb.rotation = Quaternion.LookRotation(-toCam.normalized);
+                    billboard.rotation = Quaternion.LookRotation(-toCam.normalized);
             }
 
             Debug.Log("[CharacterSpawner] spawned ok res=" + _ctx?.ResVersion);

@@ -32,8 +32,8 @@ namespace HotUpdate
             var net = gameObject.AddComponent<HotUpdate.Net.GameNet>();
             net.Bind(_ctx);
 
-            var gp = gameObject.AddComponent<HotUpdate.Gameplay.GameplayBootstrap>();
-            gp.Bind(_ctx, net);
+            var gameplay = gameObject.AddComponent<HotUpdate.Gameplay.GameplayBootstrap>();
+            gameplay.Bind(_ctx, net);
             net.StartGuestSession();
         }
     }

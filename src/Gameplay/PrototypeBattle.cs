@@ -243,12 +243,12 @@ namespace HotUpdate.Gameplay
             {
                 // With no stage, enemy 8 is type 4 and all others are type 0.
                 int legacyType = Stage == null ? (Spawned == 8 ? 4 : 0) : Stage.enemyIds[Spawned];
-                var boss = _config?.enemies[legacyType];
-                float hp = boss == null
+                var enemy = _config?.enemies[legacyType];
+                float hp = enemy == null
                     ? (Spawned == 8 ? 200 : 60 + Spawned * 4)
-                    : (boss.hp + Spawned * boss.hpStep) * Stage.hpScale;
+                    : (enemy.hp + Spawned * enemy.hpStep) * Stage.hpScale;
                 Enemies.Add(new Enemy { Index = Spawned, Type = legacyType,
-                    Boss = boss?.boss ?? Spawned == 8, Hp = hp, MaxHp = hp }); Spawned++;
+                    Boss = enemy?.boss ?? Spawned == 8, Hp = hp, MaxHp = hp }); Spawned++;
             }
             foreach (var h in Heroes)
             {

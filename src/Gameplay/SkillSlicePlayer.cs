@@ -157,10 +157,10 @@ namespace HotUpdate.Gameplay
             // Repeating the same state is a no-op, so particles are not paused twice or resumed
             // wrongly.
             if (_paused == paused && _speed == speed) return;
-            foreach (var pool in _effects) foreach (var lease in pool.instances) {
-                foreach (var d in lease.GetComponentsInChildren<ParticleSystem>()) { var main = d.main; main.simulationSpeed = speed; }
+            foreach (var pool in _effects) foreach (var ps in pool.instances) {
+                foreach (var d in ps.GetComponentsInChildren<ParticleSystem>()) { var main = d.main; main.simulationSpeed = speed; }
                 // Only systems still alive resume; finished effects stay stopped.
-                if (paused && !_paused) lease.Pause(true); else if (!paused && _paused && lease.IsAlive(true)) lease.Play(true);
+                if (paused && !_paused) ps.Pause(true); else if (!paused && _paused && ps.IsAlive(true)) ps.Play(true);
             }
             if (paused != _paused) foreach (var v in _voices) { if (paused) v.Pause(); else v.UnPause(); }
             _enemyFeedback?.SetPlayback(paused, speed);
@@ -185,55 +185,55 @@ namespace HotUpdate.Gameplay
         private void Consume() {
             // A small epsilon keeps events that fall on the current frame's
             // boundary from slipping to the next frame.
-            while (_cursor < _events.Count && (int)_events[_cursor]["tick"] * .05f <= _clock + 1e-5f) {
+            while (_cursor < _events.Count && (int)_events[_cursor]["tick"] * PrototypeBattle.Step <= _clock + 1e-5f) {
                 var e = (JObject)_events[_cursor++];
                 var kind = (string)e["kind"]; _ = (string)e["skill"];
                 int cast = (int?)e["cast"] ?? 0;
-                var A = e["source"] != null ? Find((int)e["source"]) : null;
-                var B = e["target"] != null ? Find((int)e["target"]) : null;
-                float sourceTime = (int)e["tick"] * .05f;
+                var source = e["source"] != null ? Find((int)e["source"]) : null;
+                var target = e["target"] != null ? Find((int)e["target"]) : null;
+                float sourceTime = (int)e["tick"] * PrototypeBattle.Step;
                 // Events more than 0.15 s (3 ticks) behind the clock still update state but play
                 // no effect or sound. For example, tick 10 (0.5 s) consumed at 0.7 s is not live.
                 bool live = _clock - sourceTime < .15f;
                 switch (kind) {
-                    case "cast_start": A.cast = cast; A.start = (int)e["tick"]; A.release = (int)e["release"]; A.end = (int)e["end"]; A.casting = true;
-                        if (A.id == 1 && live) { _charges[cast] = Effect(0, A.muzzle.position); Sound(0, cast); }
+                    case "cast_start": source.cast = cast; source.start = (int)e["tick"]; source.release = (int)e["release"]; source.end = (int)e["end"]; source.casting = true;
+                        if (source.id == 1 && live) { _charges[cast] = Effect(0, source.muzzle.position); Sound(0, cast); }
                         break;
-                    case "release": EndCharge(cast); if (A.id == 1 && live) Sound(1); break;
-                    case "cancel": case "cast_end": EndCharge(cast); if (A.cast == cast) A.casting = false; break;
-                    case "move": { var p = B.root.localPosition; p.z = (int)e["z"] / 1000f; B.root.localPosition = p; B.moving = true; B.lastMove = (int)e["tick"]; break; }
+                    case "release": EndCharge(cast); if (source.id == 1 && live) Sound(1); break;
+                    case "cancel": case "cast_end": EndCharge(cast); if (source.cast == cast) source.casting = false; break;
+                    case "move": { var p = target.root.localPosition; p.z = (int)e["z"] / 1000f; target.root.localPosition = p; target.moving = true; target.lastMove = (int)e["tick"]; break; }
                     // A shot that has already landed by consumption time is never spawned.
-                    case "projectile": { float arrival = (int)e["arrival"] * .05f; if (arrival > _clock) {
+                    case "projectile": { float arrival = (int)e["arrival"] * PrototypeBattle.Step; if (arrival > _clock) {
                         // Born uses the event time, so a shot consumed late starts partway along
                         // its path.
-                        var start = A.muzzle.position; _shots.Add(new Shot { lease = Effect(1, start), target = B, start = start, born = sourceTime, arrival = arrival }); } break; }
+                        var start = source.muzzle.position; _shots.Add(new Shot { lease = Effect(1, start), target = target, start = start, born = sourceTime, arrival = arrival }); } break; }
                     case "hit":
                         // hp and shield come from the trace as given and are never computed here.
-                        B.hp = (int)e["hp"]; B.shield = (int)e["shield"];
+                        target.hp = (int)e["hp"]; target.shield = (int)e["shield"];
                         if (live) {
-                            if (A.id == 1) { Effect(2, B.muzzle.position); Sound(2); }
-                            else if (A.id == 0) { Effect(3, B.muzzle.position); Sound(3); }
+                            if (source.id == 1) { Effect(2, target.muzzle.position); Sound(2); }
+                            else if (source.id == 0) { Effect(3, target.muzzle.position); Sound(3); }
                             else _enemyFeedback?.Play(new PrototypeBattle.CombatCue(PrototypeBattle.CueKind.EnemyAttack, 0,
-                                    transform.InverseTransformPoint(B.muzzle.position), Vector3.back, (int)e["amount"] == 0,
-                                    transform.InverseTransformPoint(A.muzzle.position)), true);
+                                    transform.InverseTransformPoint(target.muzzle.position), Vector3.back, (int)e["amount"] == 0,
+                                    transform.InverseTransformPoint(source.muzzle.position)), true);
                         }
                         // The shield effect ends as soon as a hit brings the shield to zero.
-                        if (B.shield <= 0 && _shields.TryGetValue(B.id, out var hit)) { Stop(hit); _shields.Remove(B.id); }
+                        if (target.shield <= 0 && _shields.TryGetValue(target.id, out var hit)) { Stop(hit); _shields.Remove(target.id); }
                         break;
                     case "shield": {
-                        B.shield = (int)e["shield"];
-                        if (_shields.TryGetValue(B.id, out var old)) Stop(old);
+                        target.shield = (int)e["shield"];
+                        if (_shields.TryGetValue(target.id, out var old)) Stop(old);
                         // A shield already expired when consumed gets no effect, and its sound
                         // plays only when live.
-                        if ((int)e["expires"] * .05f > _clock) { _shields[B.id] = Effect(4, B.muzzle.position); if (live) Sound(4); }
+                        if ((int)e["expires"] * PrototypeBattle.Step > _clock) { _shields[target.id] = Effect(4, target.muzzle.position); if (live) Sound(4); }
                         break;
                     }
-                    case "shield_expired": B.shield = 0; if (_shields.TryGetValue(B.id, out var ends)) { Stop(ends); _shields.Remove(B.id); } break;
+                    case "shield_expired": target.shield = 0; if (_shields.TryGetValue(target.id, out var ends)) { Stop(ends); _shields.Remove(target.id); } break;
                     case "death": case "exit":
                         // Ends the dying entity's current charge, so its effect and sound do not
                         // outlive it.
-                        B.dead = true; if (kind == "death") B.hp = 0; B.casting = false; EndCharge(B.cast);
-                        if (_shields.TryGetValue(B.id, out var close)) { Stop(close); _shields.Remove(B.id); }
+                        target.dead = true; if (kind == "death") target.hp = 0; target.casting = false; EndCharge(target.cast);
+                        if (_shields.TryGetValue(target.id, out var close)) { Stop(close); _shields.Remove(target.id); }
                         break;
                     // Finished stops Advance, and Clear removes every remaining effect and sound.
                     case "battle_end": Finished = true; Clear(); break;

@@ -38,14 +38,14 @@ namespace HotUpdate.Net
             yield return Register(httpBase, username, password, (r, e) => { regOk = r; regErr = e; });
             if (regOk != null && !string.IsNullOrEmpty(regOk.token)) { onDone?.Invoke(regOk, null); yield break; }
 
-            AuthResponse login2 = null;
-            string login2Err = null;
+            AuthResponse reloginOk = null;
+            string reloginErr = null;
             // A second login covers a register that failed because the account already exists.
-            yield return Login(httpBase, username, password, (r, e) => { login2 = r; login2Err = e; });
-            if (login2 != null && !string.IsNullOrEmpty(login2.token)) { onDone?.Invoke(login2, null); yield break; }
+            yield return Login(httpBase, username, password, (r, e) => { reloginOk = r; reloginErr = e; });
+            if (reloginOk != null && !string.IsNullOrEmpty(reloginOk.token)) { onDone?.Invoke(reloginOk, null); yield break; }
 
             // Joins all three errors, e.g. "auth failed login=401 x|401 y register=409 z".
-            onDone?.Invoke(null, $"auth failed login={err}|{login2Err} register={regErr}");
+            onDone?.Invoke(null, $"auth failed login={err}|{reloginErr} register={regErr}");
         }
 
         static IEnumerator PostJson(string httpBase, string path, string username, string password, Action<AuthResponse, string> onDone)
