@@ -315,10 +315,10 @@ namespace HotUpdate.Gameplay
             reason = null;
             if (State.tickets < 1) { reason = "捕捉券不足：首次发射赠送一张，此后每十次发射获得一张。"; return -1; }
             // Only the Pets table's slots are searched, as later schemas' saves hold more slots.
-            int owned = Array.FindIndex(State.stages, 0, Pets.Length, p => p == 0);
+            int unowned = Array.FindIndex(State.stages, 0, Pets.Length, p => p == 0);
             // Once every slot is owned, shots % 3 picks the pet, and the capture adds 20 shards
             // instead of a new pet.
-            int pet = owned >= 0 ? owned : State.shots % Pets.Length;
+            int pet = unowned >= 0 ? unowned : State.shots % Pets.Length;
             Commit(s =>
             {
                 s.tickets--;
