@@ -210,7 +210,7 @@ namespace HotUpdate.Gameplay
             // playback. For tick 100 (5.0 s), it is fresh at 5.1 s but not at 5.2 s. One-shot
             // effects and sounds skip stale events, so starting partway through does not replay a
             // burst of them.
-            var fresh = time - e.tick * .05f < .15f;
+            var fresh = time - e.tick * PrototypeBattle.Step < .15f;
             // Only sources indexing config.pets count as pets. _profiles is indexed the same way.
             var pet = e.source >= 0 && e.source < config.pets.Length;
             var element = pet ? config.pets[e.source].element : 0;
@@ -250,11 +250,11 @@ namespace HotUpdate.Gameplay
                 EndCharge(e.cast);
                 _castTargets.Remove(e.cast);
             }
-            else if (e.kind == "projectile" && pet && e.arrival * .05f > time)
+            else if (e.kind == "projectile" && pet && e.arrival * PrototypeBattle.Step > time)
             {
                 // The shot keeps its launch time, so a shot joined mid-flight starts at its
                 // matching point along the arc.
-                _shots.Add(new Shot { lease = Effect(profile.projectileEffect, point(e.source), Element(element)), target = e.target, start = point(e.source), born = e.tick * .05f, arrival = e.arrival * .05f });
+                _shots.Add(new Shot { lease = Effect(profile.projectileEffect, point(e.source), Element(element)), target = e.target, start = point(e.source), born = e.tick * PrototypeBattle.Step, arrival = e.arrival * PrototypeBattle.Step });
             }
             else if (e.kind == "hit")
             {
@@ -270,7 +270,7 @@ namespace HotUpdate.Gameplay
             {
                 if (_shields.TryGetValue(e.target, out var old)) Stop(old);
                 // A shield is drawn only while it has not yet expired.
-                if (pet && e.expires * .05f > time)
+                if (pet && e.expires * PrototypeBattle.Step > time)
                 {
                     _shields[e.target] = Effect(profile.abilityEffect, point(e.target));
                     if (fresh) Sound(profile.abilitySound, e.cast);
@@ -348,11 +348,11 @@ namespace HotUpdate.Gameplay
             if (start >= 0 && release > start && tick < end)
             {
                 var impact = impacts[art];
-                var inFrames = tick < release
+                var normalizedTime = tick < release
                     ? Mathf.InverseLerp(start, release, tick) * impact
                     : Mathf.Lerp(impact, 1, Mathf.InverseLerp(release, end, tick));
                 // Kept below 1 so the state never reaches the end of the clip.
-                animator.Play("Attack", 0, Mathf.Clamp(inFrames, 0, .999f));
+                animator.Play("Attack", 0, Mathf.Clamp(normalizedTime, 0, .999f));
             }
             else
             {

@@ -99,7 +99,7 @@ namespace HotUpdate.Gameplay
             }
             // All nine enemy ids must be present. final must hold the same id set with no
             // duplicates.
-            return ids.Count(id => id >= 100) == 9 && m.final.All(u => u != null && ids.Contains(u.id)) &&
+            return ids.Count(id => id >= 100) == PrototypeBattle.TotalEnemies && m.final.All(u => u != null && ids.Contains(u.id)) &&
                 m.final.Select(u => u.id).Distinct().Count() == ids.Count;
         }
 

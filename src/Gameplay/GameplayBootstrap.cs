@@ -44,9 +44,9 @@ namespace HotUpdate.Gameplay
             var root = new GameObject("UiRoot");
             Object.DontDestroyOnLoad(root);
             var ui = root.AddComponent<UiManager>();
-            ui.Init(root.transform, new UiPrefabLoader(_ctx?.Package, "Assets/Bundles/UI/Prefab"), _ctx?.UiTheme);
+            ui.Init(root.transform, new UiPrefabLoader(_ctx?.Package, UiPrefabLoader.PrefabFolder), _ctx?.UiTheme);
             GameObject hudGo = null;
-            yield return ui.OpenAsync("UI_MainHUD", go => hudGo = go);
+            yield return ui.OpenAsync(MainHudView.PrefabName, go => hudGo = go);
             _hud = hudGo != null ? hudGo.GetComponent<MainHudView>() : null;
             // A prefab that lacks the view script still gets one.
             if (_hud == null && hudGo != null) _hud = hudGo.AddComponent<MainHudView>();
@@ -77,14 +77,14 @@ namespace HotUpdate.Gameplay
             if (_ctx != null) _ctx.MainUiReady = true;
             Debug.Log("[UI] Main HUD ready");
 
-            GameObject dlgGo = null;
-            yield return ui.OpenAsync("UI_ConfirmDialog", go => dlgGo = go);
-            if (dlgGo != null)
+            GameObject dialogGo = null;
+            yield return ui.OpenAsync(ConfirmDialogView.PrefabName, go => dialogGo = go);
+            if (dialogGo != null)
             {
                 // Hidden until Show is called.
-                dlgGo.SetActive(false);
-                _dialog = dlgGo.GetComponent<ConfirmDialogView>();
-                if (_dialog == null) _dialog = dlgGo.AddComponent<ConfirmDialogView>();
+                dialogGo.SetActive(false);
+                _dialog = dialogGo.GetComponent<ConfirmDialogView>();
+                if (_dialog == null) _dialog = dialogGo.AddComponent<ConfirmDialogView>();
                 _dialog.Bind();
             }
             _prototype = gameObject.AddComponent<PrototypeFlow>();

@@ -203,14 +203,14 @@ namespace HotUpdate.Gameplay
         public int Lanes(int stageId)
         {
             // Only rules set 2 reads per-stage lanes. Rules set 0 always fights on a single lane.
-            return battleRules == 2 ? Stage(stageId).lanes : 1;
+            return battleRules == BattleRules.TowerDefense ? Stage(stageId).lanes : 1;
         }
         /// <summary>
         /// Tier 2 reads the t2 fields. Any other tier value falls back to the tier-1 fields.
         /// </summary>
         public string SkillDescription(int pet, int tier)
         {
-            if (battleRules != 2) return pets[pet].skill;
+            if (battleRules != BattleRules.TowerDefense) return pets[pet].skill;
             AbilityConfig a = pets[pet].ability;
             float value = a.Value(tier);
             // For slow, value is the remaining speed factor, so 0.7 prints as a 30% slow. Valid
@@ -331,16 +331,16 @@ namespace HotUpdate.Gameplay
             {
                 StageConfig s = c.stages[i];
                 // Every stage spawns exactly 9 enemies.
-                if (s == null || s.id != i + 1 || s.enemyIds == null || s.enemyIds.Length != 9 || s.reward == null || s.hpScale <= 0 || s.timeout <= 0 || string.IsNullOrEmpty(s.chapter)) return false;
+                if (s == null || s.id != i + 1 || s.enemyIds == null || s.enemyIds.Length != PrototypeBattle.TotalEnemies || s.reward == null || s.hpScale <= 0 || s.timeout <= 0 || string.IsNullOrEmpty(s.chapter)) return false;
                 foreach (int id in s.enemyIds) if (id < 0 || id >= c.enemies.Length) return false;
             }
             // 旧补丁缺协议规则时按1路；协议2要求1~3路和合法行路线
-            if (c.battleRules != 0 && c.battleRules != 2) return false;
-            if (c.battleRules == 2)
+            if (c.battleRules != 0 && c.battleRules != BattleRules.TowerDefense) return false;
+            if (c.battleRules == BattleRules.TowerDefense)
             {
                 foreach (StageConfig s in c.stages)
                 {
-                    if (s.lanes < 1 || s.lanes > 3 || s.enemyLanes == null || s.enemyLanes.Length != 9) return false;
+                    if (s.lanes < 1 || s.lanes > 3 || s.enemyLanes == null || s.enemyLanes.Length != PrototypeBattle.TotalEnemies) return false;
                     // Each of the 9 enemy rows must name a lane below this stage's lane count.
                     foreach (int row in s.enemyLanes) if (row < 0 || row >= s.lanes) return false;
                 }
@@ -370,7 +370,7 @@ namespace HotUpdate.Gameplay
                     // avoid neutral 0.
                     if (ch == null || ch.id != i + 1 || ch.lanes != 1 ||
                         ch.allyElement < 1 || ch.allyElement > 5 || ch.element < 1 || ch.element > 5 || ch.allyElement == ch.element) return false;
-                    if (ch.enemyIds == null || ch.enemyIds.Length != 9 || ch.enemyLanes == null || ch.enemyLanes.Length != 9 ||
+                    if (ch.enemyIds == null || ch.enemyIds.Length != PrototypeBattle.TotalEnemies || ch.enemyLanes == null || ch.enemyLanes.Length != PrototypeBattle.TotalEnemies ||
                         ch.hpScale <= 0 || ch.timeout <= 0 || ch.durability < 1) return false;
                     // The shardsPet range test must come before the pets[] lookup, because the ||
                     // short-circuit is what keeps the index in bounds.
