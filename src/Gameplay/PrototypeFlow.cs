@@ -731,8 +731,7 @@ namespace HotUpdate.Gameplay
             {
                 // With no valid choice picked, nothing is sent; the page is only refreshed.
                 if (_chestChoice < 0 || _chestChoice >= type.choices.Length) { RefreshChest(); return; }
-                var selection = _chestChoice;
-                StartCoroutine(Execute("chest.open", ShowChestResult, chest: chest, choice: selection));
+                StartCoroutine(Execute("chest.open", ShowChestResult, chest: chest, choice: _chestChoice));
                 return;
             }
             StartCoroutine(Execute("chest.open", ShowChestResult, chest: chest));
@@ -1078,7 +1077,7 @@ namespace HotUpdate.Gameplay
                 _page.Text("PetName" + i, (_selected == i ? "✓ " : "") + pet.name + (owned ? " · T" + state.stages[i] : " · 未获得"));
                 _page.Text("PetInfo" + i, PrototypeConfig.ElementName(pet.element) + "元素 · " + pet.role + "\n生命 " + Mathf.CeilToInt(pet.hp * _config.Growth(state, i)) + " · 攻击 " + Mathf.RoundToInt(pet.attack * _config.Growth(state, i)) + "\n" + (owned ? "碎片 " + state.shards[i] + "/" + _config.economy.evolveShards : "使用捕捉券结识"));
             }
-            _page.Text("Selection", _config.battleRules == 2 ? (state.stages[_selected] == 2 ? "已进化：" : "T2预览：") + _config.SkillDescription(_selected, 2) : "已选择：" + _config.pets[_selected].name + " · 所有伙伴共享训练等级");
+            _page.Text("Selection", _config.battleRules == BattleRules.TowerDefense ? (state.stages[_selected] == 2 ? "已进化：" : "T2预览：") + _config.SkillDescription(_selected, 2) : "已选择：" + _config.pets[_selected].name + " · 所有伙伴共享训练等级");
             // Training cost grows with level: trainCost × level, e.g. 10 × 4 = 40 candy.
             _page.Text("Train", state.level >= _config.economy.levelCap ? "训练已满级" : "训练（糖果 " + _config.economy.trainCost * state.level + "）");
             _page.Button("Train").interactable = !Blocked && state.level < _config.economy.levelCap && state.candy >= _config.economy.trainCost * state.level;
@@ -1103,7 +1102,7 @@ namespace HotUpdate.Gameplay
             // A lane counts as empty only when both its front and back slots are empty.
             int lanes = _config.Lanes(stage.id), empty = Enumerable.Range(0, lanes).Count(lane => state.formation[lane * 2] < 0 && state.formation[lane * 2 + 1] < 0);
             _page.Text("Instructions", "本关开放" + lanes + "条路线 · 拖动伙伴部署/交换，拖回列表撤下\n" + (empty > 0 ? empty + "条路线尚未防守，敌人可直接突破！" : "各路线已有伙伴 · 前排阻挡，后排输出/支援"));
-            _page.Button("RemovePet").interactable = !Blocked && _config.battleRules == 2 && Array.IndexOf(state.formation, _selected) >= 0;
+            _page.Button("RemovePet").interactable = !Blocked && _config.battleRules == BattleRules.TowerDefense && Array.IndexOf(state.formation, _selected) >= 0;
             // Battle start needs at least one pet in the open slots.
             _page.Button("StartBattle").interactable = !Blocked && state.formation.Take(lanes * 2).Any(p => p >= 0);
         }
@@ -1115,7 +1114,7 @@ namespace HotUpdate.Gameplay
             var handle = button.GetComponent<FormationDragHandle>();
             // Dragging is only for battle rules 2, and only from an enabled button that holds a
             // pet.
-            handle.CanBegin = () => !Blocked && _config.battleRules == 2 && button.interactable && pet() >= 0;
+            handle.CanBegin = () => !Blocked && _config.battleRules == BattleRules.TowerDefense && button.interactable && pet() >= 0;
             handle.Begin = data =>
             {
                 _dragPet = pet(); _dragSlot = slot; _selected = _dragPet;
@@ -1180,7 +1179,7 @@ namespace HotUpdate.Gameplay
                 int heroCount = _config?.pets?.Length ?? PrototypeGame.Pets.Length;
                 _heroViews = Enumerable.Range(0, heroCount).Select(i => _arena.transform.Find("Heroes/Hero" + i)).ToArray();
                 // Nine enemy views, matching the nine enemies counted in the battle info text.
-                _enemyViews = Enumerable.Range(0, 9).Select(i => _arena.transform.Find("Enemies/Enemy" + i)).ToArray();
+                _enemyViews = Enumerable.Range(0, PrototypeBattle.TotalEnemies).Select(i => _arena.transform.Find("Enemies/Enemy" + i)).ToArray();
                 _projectiles = Enumerable.Range(0, heroCount).Select(i => _arena.transform.Find("Projectiles/Shot" + i)).ToArray();
                 _skillViews = Enumerable.Range(0, heroCount).Select(i => _arena.transform.Find("SkillEffects/Skill" + i)).ToArray();
                 _shieldViews = Enumerable.Range(0, heroCount).Select(i => _arena.transform.Find("SkillEffects/Shield" + i)).ToArray();
@@ -1411,7 +1410,7 @@ namespace HotUpdate.Gameplay
         /// Only the caught prefix of the fixed arrays is sent.
         /// </summary>
         private int[] CaughtIds() { var ids = new int[_caught]; Array.Copy(_caughtFish, ids, _caught); return ids; }
-        private int[] CaughtTimes() { var ids = new int[_caught]; Array.Copy(_caughtAt, ids, _caught); return ids; }
+        private int[] CaughtTimes() { var times = new int[_caught]; Array.Copy(_caughtAt, times, _caught); return times; }
         private void CatchFish(int index)
         {
             if (Blocked || !FishLive || _caught >= 8 || index < 0 || index >= _reply.fish.spots.Length) return;
@@ -1599,8 +1598,7 @@ namespace HotUpdate.Gameplay
         {
             if (Blocked || _config.challenges == null) yield break;
             // Challenge rows are 0-based, ids 1-based; the id goes in the stageId field.
-            int id = _challenge + 1;
-            yield return Execute("challenge.begin", stageId: id);
+            yield return Execute("challenge.begin", stageId: _challenge + 1);
             // Only a battle left pending by challenge.begin is started.
             if (_game == null || string.IsNullOrEmpty(_game.State.pendingBattle)) yield break;
             yield return StartBattle();
@@ -1721,7 +1719,7 @@ namespace HotUpdate.Gameplay
                 _shotTime += Time.deltaTime;
                 // The ball path is played as one point per 1/60 s, clamped to the last point.
                 // Example: 0.5 s into the shot shows point 30.
-                int frame = Mathf.Min((int)(_shotTime / 0.016666668f), _shot.Path.Count - 1);
+                int frame = Mathf.Min((int)(_shotTime / PrototypePinball.Step), _shot.Path.Count - 1);
                 var p = _shot.Path[frame];
                 ((RectTransform)_page.Node("Ball")).anchoredPosition = new Vector2(p.x * 880f, p.y * 960f);
                 // When the last point is reached, _shot is cleared before FinishShot starts. This
@@ -1739,7 +1737,7 @@ namespace HotUpdate.Gameplay
                     // The battle simulates in fixed 0.05 s ticks, 20 per battle second; speed 2
                     // adds twice the frame time. The remainder stays in _battleAccumulator and is
                     // added to the display time, so animation runs between ticks.
-                    while (_battleAccumulator >= 0.05f) { _battleAccumulator -= 0.05f; _battle.Tick(); DrainBattleFeedback(_battle.Time + _battleAccumulator); }
+                    while (_battleAccumulator >= PrototypeBattle.Step) { _battleAccumulator -= PrototypeBattle.Step; _battle.Tick(); DrainBattleFeedback(_battle.Time + _battleAccumulator); }
                 }
                 RefreshBattle(); if (_battle.Finished) FinishBattle();
             }

@@ -177,8 +177,7 @@ namespace HotUpdate.Net
                 Debug.Log("[GameNet] << " + msg);
                 OnWsMessage?.Invoke(msg);
             };
-            var url = Session.BuildWsUrl(WsUrlTemplate);
-            Socket.Connect(url);
+            Socket.Connect(Session.BuildWsUrl(WsUrlTemplate));
 
             // Waits up to 15 s of unscaled time, so timeScale has no effect. A Reconnecting state
             // keeps the loop waiting.
